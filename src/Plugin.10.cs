@@ -69,7 +69,7 @@ namespace Torvora.Toolkit {
         /// </summary>
         static bool BeforeLoot(object __instance,object[] __args){nativeLootDepth++;if(!Rules()||!P.HasCategory("loot"))return true;try{if(__args.Length!=2||__args[0]==null)return true;string n=LootName(__args[0]);P.AddLoot(__args[0]);if(P.LootBudgetReached()||Limit(P.totalLoot,P.R("loot","*","max count"))){P.Block("Global valuable cap reached");return false;}P.AdjustLootSlot(__instance,__args,n);n=LootName(__args[0]);int chance=P.R("loot",n,"spawn chance percent");if(P.LootAllowed(n)&&(chance<0||UnityEngine.Random.Range(0,100)<chance))return true;if(P.R("loot","*","replace excluded")==1){foreach(var list in lootLists){var items=Items(Get(__instance,list)).ToArray();if(items.Any(x=>LootName(x)==n)){var allowed=items.Where(x=>P.LootAllowed(LootName(x))&&P.R("loot",LootName(x),"spawn chance percent")!=0).ToArray();if(allowed.Length>0){__args[0]=allowed[UnityEngine.Random.Range(0,allowed.Length)];return true;}}}}P.Block(n+" valuable spawn denied");return false;}catch(Exception e){P.Error("Loot gate",e);return true;}}
         static void AfterLoot(object[] __args,ValuableObject __result){if(P==null||__result==null||!InLevel()||!Host())return;string n=LootName(__args[0]);Inc(P.lootCounts,n);P.totalLoot++;P.Log(n+" valuable spawn #"+ReadCount(P.lootCounts,n));}
-        static readonly string[] lootLists;
+        static readonly string[] lootLists={"tinyValuables","smallValuables","mediumValuables","bigValuables","wideValuables","tallValuables","veryTallValuables"};
         static int Currency(){return Convert.ToInt32(Call(T("SemiFunc"),"StatGetRunCurrency"));}
         static int Haul(){return Convert.ToInt32(Call(T("SemiFunc"),"StatGetRunTotalHaul"));}
 
@@ -91,7 +91,7 @@ namespace Torvora.Toolkit {
         /// <summary>
         /// Only the current instance tears down the shared hooks and network.
         /// </summary>
-        private void OnDestroy(){if(P!=this)return;StopNetwork();qaOverrides=null;Close();harmony?.UnpatchSelf();ReleaseMenuSkin();if(P==this)P=null;}
+        private void OnDestroy(){if(P!=this)return;StopNetwork();qaOverrides=null;Close();harmony?.UnpatchAll(Guid);ReleaseMenuSkin();if(P==this)P=null;}
         /// <summary>
         /// Scope 3 shares the permanent store and keeps its entries apart by key prefix.
         /// </summary>

@@ -216,9 +216,9 @@ namespace Torvora.Toolkit
         int BonusFor(object[] orbs)
         {
             int maximum = R("escape", "*", "max bonus"), percent = R("escape", "*", "bonus percent");
-            // Each orb counts at most $100,000 and is converted to thousands. Example: $10,000 and
-            // $7,500 give 17.5. At 50 percent that becomes 8.75 before ClampMoney.
-            double value = orbs.Sum(x => Mathf.Clamp(F(x, "dollarValueCurrent", 0), 0f, 100000f) / 1000);
+            // Each orb counts at most $100,000, in dollars as PlanSettlement expects. Example:
+            // $10,000 and $7,500 give $17,500. At 50 percent that becomes $8,750.
+            double value = orbs.Sum(x => Mathf.Clamp(F(x, "dollarValueCurrent", 0), 0f, 100000f));
             if (percent >= 0) value *= percent / 100.0;
             if (maximum >= 0) value = Math.Min(value, maximum);
             return ClampMoney(value);

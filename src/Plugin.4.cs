@@ -32,7 +32,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (max < 0 && growth < 0 && !weights && !mins)
             return false;
 
-        var options = tiers.SelectMany(t => Items(Enemies(director, t)));
+        var options = tiers.SelectMany(t => Items(Get(director, t)));
         // Distinct stops a setup listed in several tiers from being weighted more than once.
         // Setups with no members can never be picked.
         var singles = options.Distinct().Select(x => new { Setup = x, Names = Members(x).ToArray() }).Where(x => x.Names.Length > 0).ToArray();
@@ -50,8 +50,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             foreach (var old in chosen)
             {
                 // A setup found in no tier may be replaced by any group from any tier.
-                string tier = tiers.FirstOrDefault(t => Items(Enemies(director, t)).Contains(old));
-                var candidates = (tier == null ? singles : singles.Where(x => Items(Enemies(director, tier)).Contains(x.Setup)).ToArray())
+                string tier = tiers.FirstOrDefault(t => Items(Get(director, t)).Contains(old));
+                var candidates = (tier == null ? singles : singles.Where(x => Items(Get(director, tier)).Contains(x.Setup)).ToArray())
                     .Where(x => x.Names.Any(n => R("enemy", n, "allow") != 0 && Room(used, n)));
                 // A multi-member group uses the highest weight among its members. Members with no
                 // weight count as 100.
@@ -132,13 +132,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         foreach (string list in lootLists)
         {
             var candidates = Items(Get(director, list)).ToArray();
-            if (!candidates.Any(x => String.Equals(PName(x), original, StringComparison.Ordinal))) continue;
-            var valid = candidates.Where(x => LAllow(LName(x))).ToArray();
+            if (!candidates.Any(x => String.Equals(LootName(x), original, StringComparison.Ordinal))) continue;
+            var valid = candidates.Where(x => LootAllowed(LootName(x))).ToArray();
             if (valid.Length == 0) return;
-            var needed = mins ? valid.Where(x => ReadCount(lootCounts, LName(x)) < R("loot", LName(x), "min count", 0)).ToArray() : Array.Empty<object>();
+            var needed = mins ? valid.Where(x => ReadCount(lootCounts, LootName(x)) < R("loot", LootName(x), "min count", 0)).ToArray() : Array.Empty<object>();
             // If only minimums are configured and all are met, the native choice is kept.
             if (needed.Length == 0 && !weights) return;
-            object choice = Weighted(needed.Length > 0 ? needed : valid, x => R("loot", LName(x), "spawn weight", 100));
+            object choice = Weighted(needed.Length > 0 ? needed : valid, x => R("loot", LootName(x), "spawn weight", 100));
             if (choice != null) args[0] = choice;
             return;
         }

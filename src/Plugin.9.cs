@@ -57,7 +57,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
  /// A negative cap means no limit. Reaching the cap counts as hitting it, so cap 3 with 3 used is
  /// true.
  /// </summary>
- private int R(string c,string n,string f)=>Rule(c,n,f); private static bool Limit(int v,int cap)=>cap>=0&&v>=cap;
+ private int R(string c,string n,string f,int def=-1){int v=Rule(c,n,f);return v<0?def:v;} private static bool Limit(int v,int cap)=>cap>=0&&v>=cap;
  /// <summary>
  /// Math.Round rounds halves to even, so 2.5 gives 2 and 3.5 gives 4. Negative values become 0.
  /// </summary>
@@ -90,7 +90,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
  /// the spawn-RPC postfix run before the mutant patch. The value postfix runs after it, so it sees
  /// the mutant result.
  /// </summary>
- private void Hook(string t,string m,int count,string pre,string post,string final=null){try{var type=T(t);var methods=type==null?new System.Reflection.MethodInfo[0]:HarmonyLib.AccessTools.GetDeclaredMethods(type).Where(x=>x.Name==m&&x.GetParameters().Length==count).ToArray();if(methods.Length!=1)throw new Exception("Missing or ambiguous target");HarmonyMethod prefix=H(pre),postfix=H(post);if((pre=="BeforeDespawn"||pre=="BeforeSpawnRpc")){prefix.before=new[]{MutantGuid};prefix.priority=800;}if(post=="ValuePostfix"){postfix.after=new[]{MutantGuid};postfix.priority=0;}if(post=="AfterSpawnRpc"){postfix.before=new[]{MutantGuid};postfix.priority=800;}harmony.Patch(methods[0],prefix,postfix,null,H(final));patches.Add(t+"."+m+" : installed");}catch(Exception e){patches.Add(t+"."+m+" : FAILED");Logger.LogError(t+"."+m+" "+e);}
+ private void Hook(string t,string m,int count,string pre,string post=null,string final=null){try{var type=T(t);var methods=type==null?new System.Reflection.MethodInfo[0]:HarmonyLib.AccessTools.GetDeclaredMethods(type).Where(x=>x.Name==m&&x.GetParameters().Length==count).ToArray();if(methods.Length!=1)throw new Exception("Missing or ambiguous target");HarmonyMethod prefix=H(pre),postfix=H(post);if((pre=="BeforeDespawn"||pre=="BeforeSpawnRpc")){prefix.before=new[]{MutantGuid};prefix.priority=800;}if(post=="ValuePostfix"){postfix.after=new[]{MutantGuid};postfix.priority=0;}if(post=="AfterSpawnRpc"){postfix.before=new[]{MutantGuid};postfix.priority=800;}harmony.Patch(methods[0],prefix,postfix,null,H(final));patches.Add(t+"."+m+" : installed");}catch(Exception e){patches.Add(t+"."+m+" : FAILED");Logger.LogError(t+"."+m+" "+e);}
  HarmonyMethod H(string a)=>a==null?null:new HarmonyMethod(typeof(Plugin),a);}
  /// <summary>
  /// Saved keys overwrite existing permanent entries. A file that cannot be read leaves the store as
