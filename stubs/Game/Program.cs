@@ -41,10 +41,12 @@ public static class Program
         if (folder == null || usage) { Console.Error.WriteLine("usage: Game --folder <game folder> [--with-mod NAME]... [--seed N] [--name PLAYER]"); return 2; }
         BepInEx.Paths.SetGameFolder(folder);
         InstallMods(mods);
-        foreach (var method in typeof(Program).Assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)))
-            if (method.GetCustomAttribute<CommandAttribute>() is CommandAttribute info) commands[info.Name] = (method, info.Help);
         CreateManagers(seed);
         BepInEx.Bootstrap.Chainloader.Start();
+        var game = typeof(Program).Assembly;
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a == game || a.GetReferencedAssemblies().Any(n => n.Name == game.GetName().Name)))
+            foreach (var method in assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)))
+                if (method.GetCustomAttribute<CommandAttribute>() is CommandAttribute info) commands[info.Name] = (method, info.Help);
         Frames(1);
         RunManager.instance.Enter(RunManager.RunState.LobbyMenu, seed);
         Frames(1);
@@ -131,8 +133,20 @@ public static class Program
     [Command("key", "key <KeyCode> — presses a key for one frame (key F7)")]
     private static void Key(string[] args) { Input.PressKey(Enum.Parse<KeyCode>(args[0], true)); Frames(1); }
 
-    [Command("click", "click <n> — clicks control n of the screen")]
-    private static void Click(string[] args) { GuiInput(() => TextGui.Click(int.Parse(args[0]))); }
+    [Command("click", "click <n>|<text>[@k] — clicks control n of the screen, or the (k-th) control showing that text")]
+    private static void Click(string[] args)
+    {
+        string text = string.Join(" ", args);
+        int at = text.LastIndexOf('@'), k = 1;
+        if (at > 0 && int.TryParse(text.Substring(at + 1), out k)) text = text.Substring(0, at); else k = 1;
+        var found = System.Text.RegularExpressions.Regex.Matches(TextGui.Screen, @"\[(\d+)\] \(" + System.Text.RegularExpressions.Regex.Escape(text) + @"\)");
+        int n = int.TryParse(text, out int number) ? number : found.Count >= k ? int.Parse(found[k - 1].Groups[1].Value) : 0;
+        if (n == 0) { Console.WriteLine("Screen: no control (" + text + ")" + (k > 1 ? " @" + k : "")); return; }
+        GuiInput(() => TextGui.Click(n));
+    }
+
+    [Command("echo", "echo <text> — prints the text")]
+    private static void Echo(string[] args) { Console.WriteLine(string.Join(" ", args)); }
 
     [Command("type", "type <n> <text> — types text into control n of the screen")]
     private static void TypeText(string[] args) { GuiInput(() => TextGui.Type(int.Parse(args[0]), string.Join(" ", args.Skip(1)))); }
