@@ -1,4 +1,4 @@
-// Stand-in for the game's valuables: ValuableDirector (level loot), PrefabRef, ValuableObject, PhysGrabObject, PhysGrabObjectImpactDetector, RoomVolumeCheck, and the valuable commands.
+// Stand-in for the game's valuables: ValuableDirector (level loot), PrefabRef, ValuableVolume (a slot), ValuableObject, PhysGrabObject, PhysGrabObjectImpactDetector, RoomVolumeCheck, and the valuable commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -83,20 +83,29 @@ public class ValuableDirector : MonoBehaviour
             int pick = Random.Range(0, SlotWeights.Sum()), volume = 0;
             while (pick >= SlotWeights[volume]) pick -= SlotWeights[volume++];
             if (lists[volume].Count == 0) continue;
-            SpawnValuable(lists[volume][Random.Range(0, lists[volume].Count)], new Vector3(3f * slot, 0f, 10f + volume));
+            var place = new GameObject("Valuable Volume " + slot).AddComponent<ValuableVolume>();
+            place.volumeType = (Volume)volume;
+            place.transform.position = new Vector3(3f * slot, 0f, 10f + volume);
+            SpawnValuable(lists[volume][Random.Range(0, lists[volume].Count)], place);
         }
     }
 
-    /// <summary>Makes the valuable, numbers its view and sets its value while the slot is being filled.</summary>
+    /// <summary>Makes the valuable in the slot's volume, numbers its view and sets its value while the slot is being filled.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public ValuableObject SpawnValuable(PrefabRef valuable, Vector3 position)
+    public ValuableObject SpawnValuable(PrefabRef valuable, ValuableVolume volume)
     {
-        var item = Object.Instantiate(valuable.Prefab, position, Quaternion.identity).GetComponent<ValuableObject>();
+        var item = Object.Instantiate(valuable.Prefab, volume.transform.position, Quaternion.identity).GetComponent<ValuableObject>();
         item.photonView.ViewID = EnemyDirector.NextSceneViewID();
         item.DollarValueSetLogic();
         valuableTargetAmount++;
         return item;
     }
+}
+
+/// <summary>A slot of the level: the place and volume where the director puts one valuable.</summary>
+public class ValuableVolume : MonoBehaviour
+{
+    public ValuableDirector.Volume volumeType;
 }
 
 public class ValuableObject : MonoBehaviour
