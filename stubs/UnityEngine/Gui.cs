@@ -139,10 +139,11 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => TextGui.Emit(text);
 
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, null, options);
-        /// <summary>True in the one pass that takes the host's queued click on this control.</summary>
+        /// <summary>True in the one pass that takes the host's queued click on this control. A button drawn bold (a selected choice) shows a trailing "*".</summary>
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
-            var input = TextGui.Control("(" + text + ")");
+            FontStyle font = (style ?? GUI.skin.button).fontStyle;
+            var input = TextGui.Control("(" + text + ")" + (font == FontStyle.Bold || font == FontStyle.BoldAndItalic ? "*" : ""));
             return input != null && TextGui.Accept(input, input.text == null, "a button takes a click");
         }
 

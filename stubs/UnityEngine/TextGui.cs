@@ -22,7 +22,7 @@ namespace UnityEngine
         private static bool recording;
         private static int controls;
 
-        /// <summary>The text of the last Repaint pass.</summary>
+        /// <summary>The text of the last Repaint pass; a button drawn in a bold style (the selected choice) ends in "*": [n] (text)*.</summary>
         public static string Screen { get; private set; } = "";
         /// <summary>Why the last dropped input was dropped, or null.</summary>
         public static string LastError { get; private set; }
