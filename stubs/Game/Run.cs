@@ -130,6 +130,8 @@ public class ExtractionPoint : MonoBehaviour
 {
     public int number;
     public bool stateStart, isShop, completed;
+    /// <summary>A tax (thousands) the payout loses from currency; the haul still counts all that was extracted.</summary>
+    public int taxK;
     public List<ValuableObject> contents = new List<ValuableObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -139,18 +141,18 @@ public class ExtractionPoint : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StateTaxReturn() { Credit("paid out (tax return)"); }
 
-    /// <summary>What is in the point goes to run currency and haul, in thousands of dollars.</summary>
+    /// <summary>What is in the point goes to run currency (less any tax) and haul, in thousands of dollars.</summary>
     private void Credit(string how)
     {
         if (!stateStart || completed) return;
         double dollars = contents.Where(v => v).Sum(v => (double)v.dollarValueCurrent);
         int thousands = (int)Math.Round(dollars / 1000);
-        SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + thousands);
+        SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + thousands - taxK);
         SemiFunc.StatSetRunTotalHaul(SemiFunc.StatGetRunTotalHaul() + thousands);
         stateStart = false;
         completed = true;
         RoundDirector.instance.PointCompleted();
-        Console.WriteLine("Game: extraction point " + number + " " + how + ": " + contents.Count + " item(s) worth $" + dollars.ToString("0") + " -> +$" + thousands + "k");
+        Console.WriteLine("Game: extraction point " + number + " " + how + ": " + contents.Count + " item(s) worth $" + dollars.ToString("0") + " -> +$" + thousands + "k" + (taxK != 0 ? ", tax $" + taxK + "k taken from currency" : ""));
         CurrencyUI.instance.FetchCurrency();
     }
 }
@@ -306,11 +308,13 @@ public static class RunCommands
         Program.Frames(1);
     }
 
-    [Command("extract", "extract [valuable#...|all] — puts valuables/orbs (# of valuables/orbs, or instance id) into the next open extraction point and completes it")]
+    [Command("extract", "extract [valuable#...|all] [tax <k>] — puts valuables/orbs (# of valuables/orbs, or instance id) into the next open extraction point and completes it; a tax is taken from currency only")]
     private static void Extract(string[] args)
     {
         RequireLevel();
         var point = RoundDirector.Points().FirstOrDefault(p => !p.completed) ?? throw new InvalidOperationException("Every extraction point is completed");
+        int tax = Array.IndexOf(args, "tax");
+        if (tax >= 0) { point.taxK = int.Parse(args[tax + 1]); args = args.Take(tax).ToArray(); }
         var loot = args.Length == 1 && args[0] == "all" ? ValuableObject.Listed().Where(v => !v.committedToExtraction).ToList() : args.Select(Valuable).Distinct().ToList();
         foreach (var valuable in loot) valuable.committedToExtraction = true;
         point.contents = loot;
