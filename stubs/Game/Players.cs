@@ -89,7 +89,7 @@ public class PlayerHealth : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex, bool overrideGodMode)
     {
-        HurtOtherRPC(damage, hurtPosition, savingGrace, enemyIndex, overrideGodMode, PhotonNetwork.LocalPlayer);
+        if (!NetworkSync.HurtOwner(playerAvatar, damage, savingGrace, enemyIndex, overrideGodMode)) HurtOtherRPC(damage, hurtPosition, savingGrace, enemyIndex, overrideGodMode, PhotonNetwork.LocalPlayer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

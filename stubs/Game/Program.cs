@@ -100,6 +100,7 @@ public static class Program
     private static void CreateManagers(int seed)
     {
         Persistent<NetworkRunner>("Network");
+        Persistent<NetworkSync>("Network Sync");
         Persistent<GameDirector>("Game Director");
         Persistent<RunManager>("Run Manager");
         Persistent<StatsManager>("Stats Manager");
@@ -122,6 +123,9 @@ public static class Program
     [Command("screen", "screen — the last OnGUI pass, with numbered controls")]
     private static void PrintScreen(string[] args) { Console.WriteLine(TextGui.Screen); }
 
+    [Command("cursor", "cursor — the mouse cursor's lock state and whether the system cursor is shown")]
+    private static void PrintCursor(string[] args) { Console.WriteLine("Cursor: " + Cursor.lockState + ", " + (Cursor.visible ? "shown" : "hidden")); }
+
     [Command("log", "log [n] — the last n lines (20) of this run's BepInEx/LogOutput.log")]
     private static void PrintLog(string[] args)
     {
@@ -133,13 +137,13 @@ public static class Program
     [Command("key", "key <KeyCode> — presses a key for one frame (key F7)")]
     private static void Key(string[] args) { Input.PressKey(Enum.Parse<KeyCode>(args[0], true)); Frames(1); }
 
-    [Command("click", "click <n>|<text>[@k] — clicks control n of the screen, or the (k-th) control showing that text")]
+    [Command("click", "click <n>|<text>[@k] — clicks control n of the screen, or the (k-th) button or toggle showing that text")]
     private static void Click(string[] args)
     {
         string text = string.Join(" ", args);
         int at = text.LastIndexOf('@'), k = 1;
         if (at > 0 && int.TryParse(text.Substring(at + 1), out k)) text = text.Substring(0, at); else k = 1;
-        var found = System.Text.RegularExpressions.Regex.Matches(TextGui.Screen, @"\[(\d+)\] \(" + System.Text.RegularExpressions.Regex.Escape(text) + @"\)");
+        var found = System.Text.RegularExpressions.Regex.Matches(TextGui.Screen, @"\[(\d+)\] (\(" + System.Text.RegularExpressions.Regex.Escape(text) + @"\)|\[[ x]\] " + System.Text.RegularExpressions.Regex.Escape(text) + "(?=  |$))", System.Text.RegularExpressions.RegexOptions.Multiline);
         int n = int.TryParse(text, out int number) ? number : found.Count >= k ? int.Parse(found[k - 1].Groups[1].Value) : 0;
         if (n == 0) { Console.WriteLine("Screen: no control (" + text + ")" + (k > 1 ? " @" + k : "")); return; }
         GuiInput(() => TextGui.Click(n));

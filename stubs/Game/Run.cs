@@ -269,6 +269,7 @@ public static class RunCommands
     {
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.Lobby);
         RunManager.AwaitLevel();
+        Program.Frames(1);
     }
 
     [Command("level", "level [seed] — starts a level (seed: the last one + 1) and waits until it is generated")]

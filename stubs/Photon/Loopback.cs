@@ -24,7 +24,11 @@ namespace Photon.Pun
         private Link server;
         private string hostName;
         private int nextActor = 2;
+        /// <summary>The running sync round and how many pongs of it came back.</summary>
+        private int round, answers;
         private bool closed;
+        /// <summary>Client: set once the host's connection is gone and "closed" is queued.</summary>
+        private volatile bool ended;
         /// <summary>The room as this process entered it; "you" names its actor number.</summary>
         internal JObject Welcome;
 
@@ -50,7 +54,7 @@ namespace Photon.Pun
             client.ReceiveTimeout = 5000;
             room.Welcome = room.server.Read() ?? throw new IOException("The room closed the connection");
             client.ReceiveTimeout = 0;
-            Run(() => { while (room.server.Read() is JObject message) room.Incoming.Enqueue(message); }, () => { room.server.Close(); room.Incoming.Enqueue(new JObject { ["t"] = "closed" }); });
+            Run(() => { while (room.server.Read() is JObject message) room.Receive(room.server, message); }, () => { room.server.Close(); room.Incoming.Enqueue(new JObject { ["t"] = "closed" }); room.ended = true; });
             return room;
         }
 
@@ -66,8 +70,7 @@ namespace Photon.Pun
                 joined[link.Actor] = link;
                 Announce(link.Actor);
             }
-            while (link.Read() is JObject message)
-                lock (gate) { message["sender"] = link.Actor; Route(message); Flush(); }
+            while (link.Read() is JObject message) Receive(link, message);
         }, () => { link.Close(); lock (gate) if (joined.Remove(link.Actor) && !closed) Announce(0); });
 
         /// <summary>Host: sends the room (the host, actor 1, is master) to all; the joiner's copy names its actor.</summary>
@@ -98,6 +101,46 @@ namespace Photon.Pun
                 if (actor == 1) Incoming.Enqueue(message);
                 else joined[actor].Write(message);
             }
+        }
+
+        /// <summary>
+        /// A message from the other end: a ping is answered at once (after what this end wrote before it), a pong
+        /// of the running sync round is counted, an event goes to Incoming (client) or is relayed (host).
+        /// </summary>
+        private void Receive(Link link, JObject message)
+        {
+            lock (gate)
+                switch ((string)message["t"])
+                {
+                    case "ping": link.Write(new JObject { ["t"] = "pong", ["id"] = message["id"] }); link.Flush(); break;
+                    case "pong": if ((int)message["id"] == round) answers++; break;
+                    default:
+                        if (listener == null) { Incoming.Enqueue(message); break; }
+                        message["sender"] = link.Actor;
+                        Route(message);
+                        Flush();
+                        break;
+                }
+        }
+
+        /// <summary>
+        /// Pings every other end (the host, or each joined player) and waits up to the timeout for their pongs: each
+        /// end answers after what it wrote before, so then everything sent to this process so far is in Incoming.
+        /// </summary>
+        internal bool Sync(int milliseconds)
+        {
+            Link[] links;
+            lock (gate)
+            {
+                // A client waits for its host even when the connection is going: then "closed" is queued before it returns.
+                links = server != null ? new[] { server } : joined.Values.Where(l => l.Open).ToArray();
+                round++;
+                answers = 0;
+                foreach (var link in links) { link.Write(new JObject { ["t"] = "ping", ["id"] = round }); link.Flush(); }
+            }
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!closed && !ended && clock.ElapsedMilliseconds < milliseconds) { lock (gate) if (answers >= links.Length) return true; Thread.Sleep(5); }
+            return false;
         }
 
         internal bool Send(JObject message)

@@ -53,6 +53,9 @@ namespace Photon.Pun
 
         public static void SendAllOutgoingCommands() => session?.Flush();
 
+        /// <summary>Host side: sends what is queued and waits (up to 5 s) until everything the others sent before is here; the next Service delivers it.</summary>
+        public static bool Sync() => session != null && session.Sync(5000);
+
         /// <summary>Called by the game once per frame: sends queued events, then applies room changes and delivers events.</summary>
         public static void Service()
         {
@@ -64,7 +67,11 @@ namespace Photon.Pun
                 switch ((string)message["t"])
                 {
                     case "room": ApplyRoom(message); break;
-                    case "closed": Apply(new[] { LocalPlayer }, LocalPlayer.ActorNumber); break;
+                    case "closed":
+                        // The host (the relay) is gone: the lowest remaining actor becomes master; no event reaches this process any more.
+                        Player[] remaining = CurrentRoom.Players.Values.Where(p => p.ActorNumber != CurrentRoom.MasterClientId).ToArray();
+                        Apply(remaining, remaining.Min(p => p.ActorNumber));
+                        break;
                     case "event":
                         try { NetworkingClient.Deliver(new EventData { Code = (byte)message["code"], Sender = (int)message["sender"], CustomData = Loopback.Decode(message["data"]) }); }
                         catch (Exception e) { Debug.LogException(e); }
