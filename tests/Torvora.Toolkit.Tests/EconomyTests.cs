@@ -7,25 +7,6 @@ namespace Torvora.Toolkit.Tests
     /// <summary>The escape economy (J12), head recovery diagnostics (J13), the economy test display (J17) and the economy stat roundtrip (J18), played in the stand-in game.</summary>
     public class EconomyTests
     {
-        /// <summary>The controls line of the field whose label starts with this text.</summary>
-        private static string Controls(GameRun game, string label)
-        {
-            var lines = game.Send("screen").Split('\n').SkipWhile(l => !l.StartsWith(label)).Skip(1);
-            return lines.First(l => l.Contains("(Game default)"));
-        }
-
-        private static string Number(string line, string control) => Regex.Match(line, @"\[(\d+)\] " + control).Groups[1].Value;
-
-        /// <summary>Sets a custom value on a field of the open tab, as a user types it.</summary>
-        private static void Set(GameRun game, string label, int value)
-        {
-            string line = Controls(game, label);
-            if (line.Contains("(Set custom value)")) { game.Send("click " + Number(line, @"\(Set custom value\)")); line = Controls(game, label); }
-            game.Send("type " + Number(line, @"\[[^\]]*\]") + " " + value);
-        }
-
-        private static void Pick(GameRun game, string label, string button) => game.Send("click " + Number(Controls(game, label), Regex.Escape("(" + button + ")")));
-
         /// <summary>Opens the menu in Advanced, runs the setup, applies and saves, closes the menu.</summary>
         private static GameRun Start(System.Action<GameRun> setup, string first = "")
         {
@@ -44,15 +25,15 @@ namespace Torvora.Toolkit.Tests
             using var game = Start(g =>
             {
                 g.Send("click Monsters");
-                Set(g, "First orb value", 10000);
-                Set(g, "Value lost on each later drop", 25);
+                g.Rule("First orb value", "10000");
+                g.Rule("Value lost on each later drop", "25");
                 g.Send("click Valuables");
-                Set(g, "Fixed spawn value", 10000);
+                g.Rule("Fixed spawn value", "10000");
                 g.Send("click Escape");
-                Pick(g, "Accept Soul Orbs in truck", "On");
-                Set(g, "Truck orb value multiplier", 50);
-                Pick(g, "Head recovery rule", "Penalty");
-                Set(g, "Penalty per missing head", 20);
+                g.Rule("Accept Soul Orbs in truck", "On");
+                g.Rule("Truck orb value multiplier", "50");
+                g.Rule("Head recovery rule", "Penalty");
+                g.Rule("Penalty per missing head", "20");
             }, "setcurrency 50\naddplayer Bob\n");
             game.Send("level 5\nwait 6\nkillenemy 0\nwait 40\nkillenemy 0");
             foreach (string orb in Orbs(game).Split(' ')) game.Send("truck orb " + orb);
@@ -103,7 +84,7 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = Start(g => { }, "setcurrency 50\n");
             game.Send("level 5\nkey F7\nclick Developer");
-            string run = game.Send("click " + Regex.Match(game.Send("screen"), @"\[(\d+)\] \[ \] I am in a disposable").Groups[1].Value + "\nclick Run automatic economy stat tests\nstats");
+            string run = game.Send("click I am in a disposable single-player test save\nclick Run automatic economy stat tests\nstats");
             Assert.Contains("[QA PASS] Native currency/haul settlement roundtrip", run);
             Assert.Contains("[QA PASS] Restore original native stats", run);
             Assert.Matches(@"Currency \$50k, haul \$0k", run);
@@ -119,20 +100,20 @@ namespace Torvora.Toolkit.Tests
             using var game = Start(g =>
             {
                 g.Send("click Valuables");
-                Set(g, "Fixed spawn value", 10000);
+                g.Rule("Fixed spawn value", "10000");
                 g.Send("click Escape");
-                Pick(g, "Head recovery rule", "Penalty");
-                Set(g, "Penalty per missing head", 20);
-                Set(g, "Fixed money penalty per head", 30000);
-                Set(g, "Maximum total penalty", 25);
+                g.Rule("Head recovery rule", "Penalty");
+                g.Rule("Penalty per missing head", "20");
+                g.Rule("Fixed money penalty per head", "30000");
+                g.Rule("Maximum total penalty", "25");
             }, "setcurrency 50\naddplayer Bob\n");
             string first = game.Send("level 5\nkillplayer Bob\nextract all\nextract all\ndepart\nscreen");
             Assert.Contains("extraction $100000 / truck bonus $0 / penalty $25000 / missing 1 / balance $125000", first);
             Assert.Contains("1 missing heads | fixed penalty", first);
             game.Send("key F7\nclick Escape");
-            Pick(game, "Fixed money penalty per head", "Game default");
-            Pick(game, "Maximum total penalty", "Game default");
-            Set(game, "Penalty increase per level", 50);
+            game.Rule("Fixed money penalty per head", "Game default");
+            game.Rule("Maximum total penalty", "Game default");
+            game.Rule("Penalty increase per level", "50");
             game.Send("click Apply & save\nkey F7");
             string second = game.Send("killplayer Bob\nextract all\nextract all\ndepart\nscreen");
             Assert.Contains("extraction $110000 / truck bonus $0 / penalty $33000 / missing 1 / balance $202000", second);
@@ -153,12 +134,12 @@ namespace Torvora.Toolkit.Tests
             using var game = Start(g =>
             {
                 g.Send("click Monsters");
-                Set(g, "First orb value", 10000);
+                g.Rule("First orb value", "10000");
                 g.Send("click Escape");
-                Pick(g, "Accept Soul Orbs in truck", "On");
-                Set(g, "Maximum truck orbs", 1);
-                Set(g, "Truck orb value multiplier", 50);
-                Pick(g, "Head recovery rule", "Required");
+                g.Rule("Accept Soul Orbs in truck", "On");
+                g.Rule("Maximum truck orbs", "1");
+                g.Rule("Truck orb value multiplier", "50");
+                g.Rule("Head recovery rule", "Required");
             }, "setcurrency 50\naddplayer Bob\n");
             game.Send("level 5\nwait 6\nkillenemy 0\nkillenemy 1");
             foreach (string orb in Orbs(game).Split(' ')) game.Send("truck orb " + orb);
@@ -170,8 +151,8 @@ namespace Torvora.Toolkit.Tests
             Assert.Single(Regex.Matches(retried, "Departure settlement:"));
             Assert.Contains("truck bonus $5000 / penalty $0 / missing 0 / balance $65000", retried);
             Assert.Contains("Currency $65k, haul $15k, levels completed 1", retried);
-            Pick(game, "Maximum truck orbs", "Game default");
-            Set(game, "Maximum truck bonus", 7000);
+            game.Rule("Maximum truck orbs", "Game default");
+            game.Rule("Maximum truck bonus", "7000");
             game.Send("click Apply & save\nkey F7\nwait 6");
             foreach (Match active in Regex.Matches(game.Send("enemies"), @"#(\d+) \w+  active").Take(2)) game.Send("killenemy " + active.Groups[1].Value);
             foreach (string orb in Orbs(game).Split(' ')) game.Send("truck orb " + orb);

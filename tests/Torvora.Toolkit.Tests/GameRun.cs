@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -63,6 +64,37 @@ namespace Torvora.Toolkit.Tests
         {
             var found = Regex.Matches(Send("screen"), @"\[(\d+)\] [(\[]" + Regex.Escape(text) + @"[)\]]");
             return found.Count >= k ? int.Parse(found[k - 1].Groups[1].Value) : throw new InvalidOperationException("no control " + text);
+        }
+
+        /// <summary>Starts the game with these rules already saved in settings.json (none with null), as an earlier Apply & save leaves them.</summary>
+        internal GameRun StartWith(string settingsJson, params string[] args)
+        {
+            Directory.CreateDirectory(File("BepInEx/config/ElveDor"));
+            if (settingsJson != null) System.IO.File.WriteAllText(File("BepInEx/config/ElveDor/settings.json"), settingsJson);
+            return Start(args);
+        }
+
+        /// <summary>Sets the rule card with this label on the open menu page: a number through "Set custom value" and typing, any other value by its option button (On, Linear, Game default, Use parent rules, ...).</summary>
+        internal void Rule(string label, string value)
+        {
+            bool number = value.All(char.IsDigit);
+            string controls = RuleControls(label);
+            if (number && controls.Contains("(Set custom value)")) { Send("click " + ControlIn(controls, @"\(Set custom value\)")); controls = RuleControls(label); }
+            Send(number ? "type " + ControlIn(controls, @"\[\d*\]") + " " + value : "click " + ControlIn(controls, @"\(" + Regex.Escape(value) + @"\)"));
+        }
+
+        /// <summary>The controls line of the rule card whose label line is this label (maybe followed by "  Live: ...").</summary>
+        private string RuleControls(string label)
+        {
+            string[] lines = Send("screen").Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+            int at = Array.FindIndex(lines, l => l == label || l.StartsWith(label + "  "));
+            return at >= 0 ? lines.Skip(at + 1).First(l => l.Contains("] (") || l.Contains("] [")) : throw new InvalidOperationException("no rule " + label);
+        }
+
+        private static string ControlIn(string controls, string pattern)
+        {
+            var found = Regex.Match(controls, @"\[(\d+)\] " + pattern);
+            return found.Success ? found.Groups[1].Value : throw new InvalidOperationException("no control " + pattern + " in " + controls);
         }
 
         /// <summary>Plays a whole script to its end (the game quits after it).</summary>

@@ -10,38 +10,30 @@ namespace Torvora.Toolkit.Tests
     {
         private const string ValuableReport = "BepInEx/config/ElveDor/QA/qa-live-valuables-latest.txt";
 
-        /// <summary>Sets a rule on the open menu page: a number through "Set custom value" and typing, or a switch option.</summary>
-        private static void Rule(GameRun game, string label, string value)
-        {
-            string Field() { string screen = game.Send("screen"); return screen.Substring(screen.IndexOf("\n" + label)); }
-            if (!char.IsDigit(value[0])) { game.Send("click " + Regex.Match(Field(), @"\[(\d+)\] \(" + value + @"\)").Groups[1].Value); return; }
-            var set = Regex.Match(Field(), @"\[(\d+)\] (\(Set custom value\)|\[)");
-            if (set.Groups[2].Value != "[") game.Send("click " + set.Groups[1].Value);
-            game.Send("type " + Regex.Match(Field(), @"\[(\d+)\] \[\d*\]").Groups[1].Value + " " + value);
-        }
-
         /// <summary>Starts the game with these mods, the rules saved in settings.json and the mutation mod rolling on every first spawn.</summary>
-        private static GameRun StartWith(string json, params string[] mods)
+        private static GameRun StartWithMods(string json, params string[] mods)
         {
             var game = new GameRun();
-            Directory.CreateDirectory(game.File("BepInEx/config/ElveDor"));
+            Directory.CreateDirectory(game.File("BepInEx/config"));
             File.WriteAllText(game.File("BepInEx/config/com.matsu.repomutations.cfg"), "[General]\nNaturalChancePercent = 100\n");
-            if (json != null) File.WriteAllText(game.File("BepInEx/config/ElveDor/settings.json"), json);
-            return game.Start(mods.SelectMany(mod => new[] { "--with-mod", mod }).ToArray());
+            return game.StartWith(json, mods.SelectMany(mod => new[] { "--with-mod", mod }).ToArray());
         }
 
-        /// <summary>Ticks "I am in a disposable single-player test save" on the Developer tab.</summary>
-        private static void ConfirmDisposableSave(GameRun game) =>
-            game.Send("click " + Regex.Match(game.Send("screen"), @"\[(\d+)\] \[ \] I am in a disposable").Groups[1].Value);
+        /// <summary>On the open Advanced menu: at most one Brute alive at once and four Brass Lamps per map.</summary>
+        private static void CapBruteAndBrassLamp(GameRun game)
+        {
+            game.Send("click Monsters\nclick Brute");
+            game.Rule("Maximum alive at once", "1");
+            game.Send("click Valuables\nclick Brass Lamp");
+            game.Rule("Maximum valuables per map", "4");
+        }
 
         [Fact]
         public void J17_DeveloperSpawnsThroughREPOLibUnderTheCaps()
         {
             using var game = new GameRun().Start("--with-mod", "REPOLib");
-            game.Send("level 1\nkey F7\nclick Advanced\nclick Monsters\nclick Brute");
-            Rule(game, "Maximum alive at once", "1");
-            game.Send("click Valuables\nclick Brass Lamp");
-            Rule(game, "Maximum valuables per map", "4");
+            game.Send("level 1\nkey F7\nclick Advanced");
+            CapBruteAndBrassLamp(game);
             game.Send("click Apply & save\nclick Developer\nclick Brute\nclick Brass Lamp");
             string spawned = game.Send("click Spawn selected monster\nwait 0.5\nclick Spawn selected monster\nclick Spawn selected valuable\nclick Spawn selected valuable\nenemies");
             Assert.Contains("Brute spawn #1", spawned);
@@ -60,8 +52,7 @@ namespace Torvora.Toolkit.Tests
             using var game = new GameRun().Start("--with-mod", "REPOLib");
             game.Send("level 1\nkey F7\nclick Developer\nclick Brass Lamp\nclick Run automatic valuable tests\nwait 1");
             Assert.False(File.Exists(game.File(ValuableReport)));
-            ConfirmDisposableSave(game);
-            game.Send("click Run automatic valuable tests\nwait 3");
+            game.Send("click I am in a disposable single-player test save\nclick Run automatic valuable tests\nwait 3");
             string report = game.Read(ValuableReport);
             Assert.Matches(@"PASS=\d+ FAIL=0 WARN=0", report);
             foreach (string check in new[] { "External disabled valuable", "External per-type valuable cap", "External global valuable cap", "External permitted valuable", "Native valuable value initialization", "Global generated loot budget clamps actual value" })
@@ -73,10 +64,8 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = new GameRun().Start("--with-mod", "LobbyWarden");
             Assert.Contains("LobbyWarden.Spawner.Make : installed", game.Send("key F7\nclick Advanced\nclick Diagnostics\nscreen"));
-            game.Send("level 1\nclick Monsters\nclick Brute");
-            Rule(game, "Maximum alive at once", "1");
-            game.Send("click Valuables\nclick Brass Lamp");
-            Rule(game, "Maximum valuables per map", "4");
+            game.Send("level 1");
+            CapBruteAndBrassLamp(game);
             string made = game.Send("click Apply & save\nwarden enemy Brute\nwarden enemy Brute\nwarden valuable Brass Lamp\nwarden valuable Brass Lamp");
             Assert.Contains("Brute spawn #1", made);
             Assert.Contains("Lobby Warden spawn denied: Brute active or lifetime cap", made);
@@ -90,17 +79,17 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void J21_MutationPageListsTheCatalogAndRulesTheVariants()
         {
-            using var game = StartWith("{\"enemy/Gnasher/allow\": 0}", "Mutations", "LobbyWarden");
+            using var game = StartWithMods("{\"enemy/Gnasher/allow\": 0}", "Mutations", "LobbyWarden");
             Assert.Contains("RepoMutantEnemies 2.0.8 adapter ready; 4 mutation definitions", game.Output);
             string page = game.Send("key F7\nclick Advanced\nclick Mutations\nscreen");
             foreach (string name in new[] { "Armored", "Colossal", "Feral", "Swift" }) Assert.Contains("(Mutant: " + name + ")", page);
             game.Send("click Mutant: Armored");
-            Rule(game, "Allow monster spawning", "Off");
+            game.Rule("Allow monster spawning", "Off");
             string rejected = game.Send("click Apply & save\nlevel 1\nwait 6\nenemies");
             Assert.Contains("Mutant: Armored natural selection rejected: mutation disabled", rejected);
             Assert.Contains("#0 Stalker  active", rejected);
-            Rule(game, "Allow monster spawning", "Use parent rules");
-            Rule(game, "First orb value", "20000");
+            game.Rule("Allow monster spawning", "Use parent rules");
+            game.Rule("First orb value", "20000");
             string variant = game.Send("click Apply & save\nwarden enemy Shade\nkillenemy 1\nwait 0.5\norbs");
             Assert.Contains("Mutant: Armored / Shade variant spawn #1", variant);
             Assert.Contains("from Armored Shade  $20000", variant);
@@ -109,7 +98,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void MutationModAtAnotherVersionLeavesTheAdapterDisabled()
         {
-            using var game = StartWith(null, "MutationsOther");
+            using var game = StartWithMods(null, "MutationsOther");
             string hooks = game.Send("key F7\nclick Advanced\nclick Diagnostics\nscreen");
             Assert.Contains("RepoMutantEnemies: version 2.1.0 not validated; adapter disabled", hooks);
             Assert.DoesNotContain("(Mutations)", hooks);
@@ -128,8 +117,7 @@ namespace Torvora.Toolkit.Tests
             Assert.Contains("Spawn selected valuable failed: REPOLib required for this developer action", game.Send("screen"));
             game.Send("click Brute\nclick Spawn selected monster");
             Assert.Contains("Spawn selected monster failed: No eligible dormant instance or REPOLib setup", game.Send("screen"));
-            ConfirmDisposableSave(game);
-            game.Send("click Run automatic valuable tests\nwait 1");
+            game.Send("click I am in a disposable single-player test save\nclick Run automatic valuable tests\nwait 1");
             Assert.Contains("[SKIP] Live valuable suite | REPOLib valuable integration is unavailable", game.Read(ValuableReport));
         }
 
@@ -137,7 +125,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void ExternalSpawnsReserveTheirPlaceAndAreCountedOnce()
         {
-            using var game = StartWith("{\"enemy/Stalker/max active\": 2, \"enemy/Brute/max active\": 1, \"enemy/Brute/max spawns\": 1, \"loot/*/max count\": 11}", "REPOLib", "LobbyWarden");
+            using var game = StartWithMods("{\"enemy/Stalker/max active\": 2, \"enemy/Brute/max active\": 1, \"enemy/Brute/max spawns\": 1, \"loot/*/max count\": 11}", "REPOLib", "LobbyWarden");
             game.Send("level 1\nkey F7\nclick Advanced\nclick Developer\nclick Stalker\nclick +\nclick +");
             string developer = game.Send("click Spawn selected monster\nwait 0.5");
             Assert.Contains("Developer spawn blocked: Stalker active or lifetime cap", developer);
@@ -160,7 +148,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void VariantCapsRejectNaturalSelectionsAndCountVariantSpawns()
         {
-            using var game = StartWith("{\"enemy/Gnasher/allow\": 0, \"enemy/Mutant: Armored/max active\": 1, \"enemy/Mutant: Armored/max spawns\": 2}", "Mutations", "LobbyWarden");
+            using var game = StartWithMods("{\"enemy/Gnasher/allow\": 0, \"enemy/Mutant: Armored/max active\": 1, \"enemy/Mutant: Armored/max spawns\": 2}", "Mutations", "LobbyWarden");
             Assert.Contains("Mutant: Armored / Stalker variant spawn #1", game.Send("level 1\nwait 6"));
             Assert.Contains("Mutant: Armored natural selection rejected: mutation concurrent cap", game.Send("warden enemy Shade"));
             Assert.Contains("Mutant: Armored / Shade variant spawn #2", game.Send("killenemy 0\nwarden enemy Shade"));

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -7,25 +6,6 @@ namespace Torvora.Toolkit.Tests
     /// <summary>Monster and Soul Orb jobs (J5–J8, J17 monsters, J18 spawn and orb suites) and the rules under them.</summary>
     public class MonsterTests
     {
-        /// <summary>Sets a rule on the open menu page: a number (Set custom value, then typed) or On/Off.</summary>
-        private static void Rule(GameRun game, string label, string value)
-        {
-            string Field() { string screen = game.Send("screen"); return screen.Substring(screen.IndexOf("\n" + label)); }
-            if (value == "On" || value == "Off") { game.Send("click " + Regex.Match(Field(), @"\[(\d+)\] \(" + value + @"\)").Groups[1].Value); return; }
-            var set = Regex.Match(Field(), @"\[(\d+)\] (\(Set custom value\)|\[)");
-            if (set.Groups[2].Value != "[") game.Send("click " + set.Groups[1].Value);
-            game.Send("type " + Regex.Match(Field(), @"\[(\d+)\] \[\d*\]").Groups[1].Value + " " + value);
-        }
-
-        /// <summary>Starts the game with rules in settings.json, as an earlier Apply & save leaves them.</summary>
-        private static GameRun StartWithRules(string json)
-        {
-            var game = new GameRun();
-            Directory.CreateDirectory(game.File(Config));
-            File.WriteAllText(game.File(Config + "settings.json"), json);
-            return game.Start();
-        }
-
         private const string Config = "BepInEx/config/ElveDor/";
 
         [Fact]
@@ -35,9 +15,9 @@ namespace Torvora.Toolkit.Tests
             string start = game.Send("level 5\nwait 7\nkillenemy 0\nenemies");
             Assert.Matches(@"#0 Gnasher  dead .* timer (1[5-9]|[2-4]\d)\.\d s", start);
             game.Send("key F7\nclick Monsters");
-            Rule(game, "Maximum alive at once", "1");
+            game.Rule("Maximum alive at once", "1");
             game.Send("click Gnasher");
-            Rule(game, "Respawn delay", "10");
+            game.Rule("Respawn delay", "10");
             game.Send("click Apply & save\nkey F7");
             Assert.Contains("\"enemy/Gnasher/respawn seconds\": 10", game.Read(Config + "settings.json"));
             // Applying cuts the dead Gnasher's timer to what is left of 10 s; the cap then holds it back.
@@ -55,11 +35,11 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = new GameRun().Start();
             game.Send("key F7\nclick Advanced");
-            Rule(game, "Monster group count multiplier", "150");
+            game.Rule("Monster group count multiplier", "150");
             game.Send("click Monsters\nclick Mite");
-            Rule(game, "Relative spawn weight", "0");
+            game.Rule("Relative spawn weight", "0");
             game.Send("click Gnasher");
-            Rule(game, "Maximum assigned to map", "1");
+            game.Rule("Maximum assigned to map", "1");
             game.Send("click Apply & save\nkey F7");
             // Native plan Mite x3, Mite x3, Shade; tier 1 redrawn gives Gnasher, then nothing; 3 x 150 % rounds to 4.
             string level = game.Send("level 10\nenemies");
@@ -74,9 +54,9 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = new GameRun().Start();
             game.Send("key F7\nclick Advanced\nclick Monsters\nclick Gnasher");
-            Rule(game, "Health on spawn", "500");
-            Rule(game, "Movement speed", "50");
-            Rule(game, "Damage dealt to players", "200");
+            game.Rule("Health on spawn", "500");
+            game.Rule("Movement speed", "50");
+            game.Rule("Damage dealt to players", "200");
             game.Send("click Apply & save\nkey F7");
             string level = game.Send("addplayer Bob\nlevel 5\nwait 7\nenemies");
             Assert.Contains("#0 Gnasher  active  health 500/500  speed 1.5", level);
@@ -93,12 +73,12 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = new GameRun().Start();
             game.Send("key F7\nclick Advanced\nclick Monsters");
-            Rule(game, "First orb value", "10000");
-            Rule(game, "Value lost on each later drop", "25");
-            Rule(game, "Drops per individual monster", "2");
-            Rule(game, "Maximum orbs on map at once", "1");
+            game.Rule("First orb value", "10000");
+            game.Rule("Value lost on each later drop", "25");
+            game.Rule("Drops per individual monster", "2");
+            game.Rule("Maximum orbs on map at once", "1");
             game.Send("click Stalker");
-            Rule(game, "Orb drop chance", "0");
+            game.Rule("Orb drop chance", "0");
             game.Send("click Apply & save\nkey F7");
             string first = game.Send("level 5\nwait 7\nkillenemy 0\nkillenemy 1\nkillenemy 2\norbs");
             Assert.Single(Regex.Matches(first, @"Soul Orb \w+ \(id \d+\) from Gnasher  \$10000 "));
@@ -113,21 +93,20 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = new GameRun().Start();
             game.Send("key F7\nclick Monsters");
-            Rule(game, "Maximum alive at once", "1");
-            Rule(game, "First orb value", "10000");
+            game.Rule("Maximum alive at once", "1");
+            game.Rule("First orb value", "10000");
             game.Send("click Apply & save\nlevel 5\nclick Developer\nclick Gnasher");
             Assert.Contains("Gnasher spawn #1", game.Send("click Spawn selected monster"));
             string denied = game.Send("click Spawn selected monster\nscreen");
             Assert.Contains("Gnasher spawn denied: concurrent cap", denied);
             Assert.Contains("Spawn selected monster failed: No eligible dormant instance or REPOLib setup", denied);
-            string bypass = Regex.Match(denied, @"\[(\d+)\] \[ \] Rule bypass for these actions").Groups[1].Value;
-            string spawned = game.Send("click " + bypass + "\nclick Spawn selected monster\nenemies");
+            string spawned = game.Send("click Rule bypass for these actions\nclick Spawn selected monster\nenemies");
             Assert.Contains("Gnasher spawn #2", spawned);
             Assert.Equal(2, Regex.Matches(spawned, "Gnasher  active").Count);
             string killed = game.Send("click Kill selected monster\norbs");
             Assert.DoesNotContain("$10000", killed);
-            Assert.Contains("from Gnasher  $10000 ", game.Send("click " + bypass + "\nclick Kill selected monster\norbs"));
-            string respawned = game.Send("click " + bypass + "\nclick Spawn selected monster\nclick Despawn selected monster\nenemies\norbs");
+            Assert.Contains("from Gnasher  $10000 ", game.Send("click Rule bypass for these actions\nclick Kill selected monster\norbs"));
+            string respawned = game.Send("click Rule bypass for these actions\nclick Spawn selected monster\nclick Despawn selected monster\nenemies\norbs");
             Assert.DoesNotContain("Gnasher  active", respawned);
             Assert.Equal(2, Regex.Matches(respawned, "Soul Orb").Count);
         }
@@ -139,9 +118,7 @@ namespace Torvora.Toolkit.Tests
             string lobby = game.Send("key F7\nclick Developer\nscreen");
             Assert.Contains("NOT READY: Enter an actual gameplay map (not the lobby, truck-only lobby or shop).", lobby);
             Assert.Contains("(Run automatic live orb tests)* (disabled)", lobby);
-            string level = game.Send("level 5\nscreen");
-            game.Send("click " + Regex.Match(level, @"\[(\d+)\] \[ \] I am in a disposable").Groups[1].Value
-                + "\nclick Run automatic native spawn tests\nwait 10\nclick Run automatic live orb tests\nwait 20");
+            game.Send("level 5\nclick I am in a disposable single-player test save\nclick Run automatic native spawn tests\nwait 10\nclick Run automatic live orb tests\nwait 20");
             string spawn = game.Read(Config + "QA/qa-native-spawn-latest.txt"), orb = game.Read(Config + "QA/qa-live-orb-latest.txt");
             foreach (string step in new[] { "Disabled monster is refused", "Global concurrent cap", "Respawn timer", "Permitted respawn" })
                 Assert.Contains("[PASS] " + step + " |", spawn);
@@ -152,7 +129,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void CapsDenyByTypeAtOnceAndByMapInTotal()
         {
-            using var game = StartWithRules("{\"enemy/Gnasher/max active\": 1, \"enemy/*/max spawns\": 2}");
+            using var game = new GameRun().StartWith("{\"enemy/Gnasher/max active\": 1, \"enemy/*/max spawns\": 2}");
             string level = game.Send("level 5\nwait 7\nenemies");
             Assert.Contains("Gnasher spawn denied: concurrent cap", level);
             Assert.Contains("Stalker spawn #1", level);
@@ -164,7 +141,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void RespawnReasonsDelayPerLevelAndPause()
         {
-            using var game = StartWithRules("{\"enemy/Gnasher/respawn seconds\": 10, \"enemy/Gnasher/respawn reduction percent per level\": 10, \"enemy/Gnasher/max respawns\": 1, \"enemy/Gnasher/after extraction\": 1}");
+            using var game = new GameRun().StartWith("{\"enemy/Gnasher/respawn seconds\": 10, \"enemy/Gnasher/respawn reduction percent per level\": 10, \"enemy/Gnasher/max respawns\": 1, \"enemy/Gnasher/after extraction\": 1}");
             // Level 2 (seed 11): Gnasher, Gnasher, Stalker; the delay there is 10 s less 10 %.
             Assert.Contains("#0 Gnasher  dead  health 0/100  speed 3  damage 10  timer 9.0 s", game.Send("level 10\nextract\nextract\ndepart\nwait 7\nkillenemy 0\nenemies"));
             Assert.Contains("Gnasher spawn denied: waiting for extraction", game.Send("spawnenemy 0"));
@@ -180,7 +157,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void PlanRewriteHoldsTheGlobalCapAndReplacesExcludedGroups()
         {
-            using var game = StartWithRules("{\"enemy/*/max assigned\": 2, \"enemy/Mite/spawn chance percent\": 0, \"enemy/*/replace excluded\": 1}");
+            using var game = new GameRun().StartWith("{\"enemy/*/max assigned\": 2, \"enemy/Mite/spawn chance percent\": 0, \"enemy/*/replace excluded\": 1}");
             foreach (string seed in new[] { "5", "10" })
             {
                 string level = game.Send("level " + seed + "\nenemies");
@@ -193,7 +170,7 @@ namespace Torvora.Toolkit.Tests
         [Fact]
         public void OrbValuesFallByTheReductionPerMonsterAndStopAtItsLimit()
         {
-            using var game = StartWithRules("{\"orb/*/base value\": 10000, \"orb/*/reduction percent\": 25, \"orb/Stalker/max drops\": 1, \"enemy/*/respawn seconds\": 0}");
+            using var game = new GameRun().StartWith("{\"orb/*/base value\": 10000, \"orb/*/reduction percent\": 25, \"orb/Stalker/max drops\": 1, \"enemy/*/respawn seconds\": 0}");
             string orbs = game.Send("level 5\nwait 7\nkillenemy 0\nwait 0.2\nkillenemy 0\nwait 0.2\nkillenemy 0\nkillenemy 2\nwait 0.2\nkillenemy 2\norbs");
             foreach (string value in new[] { "10000", "7500", "5625" }) Assert.Contains("from Gnasher  $" + value + " ", orbs);
             Assert.Single(Regex.Matches(orbs, @"from Stalker  \$10000 "));

@@ -23,21 +23,6 @@ namespace Torvora.Toolkit.Tests
             return (host, client);
         }
 
-        /// <summary>The number of the control matching the pattern on the line under the label, on the screen now.</summary>
-        private static int Control(GameRun game, string label, string pattern)
-        {
-            string[] lines = game.Send("screen").Split('\n');
-            return int.Parse(Regex.Match(lines[Array.FindIndex(lines, l => l.StartsWith(label)) + 1], @"\[(\d+)\] " + pattern).Groups[1].Value);
-        }
-
-        /// <summary>On the open menu page: sets the field under the label to a custom percent, or back to the parent rules (null), and applies.</summary>
-        private static void Rule(GameRun game, string label, int? percent)
-        {
-            game.Send("click " + Control(game, label, percent != null ? @"\(Set custom value\)" : @"\(Use parent rules\)"));
-            if (percent != null) game.Send("type " + Control(game, label, @"\[") + " " + percent);
-            game.Send("click Apply & save");
-        }
-
         /// <summary>The client's Oil Painting mass after taking in what the host sent (or after the given commands).</summary>
         private static string OilPaintingMass(GameRun client, string commands = "sync\nwait 2") => Regex.Match(client.Send(commands + "\nvaluables"), @"Oil Painting \(id \d+\)  \$\d+ / \$\d+  mass ([\d.]+)").Groups[1].Value;
 
@@ -82,14 +67,14 @@ namespace Torvora.Toolkit.Tests
             using (host) using (client)
             {
                 host.Send("key F7\nclick Advanced\nclick Monsters\nclick Gnasher");
-                Rule(host, "Damage dealt to players", 200);
+                host.Rule("Damage dealt to players", "200");
                 // Scaled on the host as outgoing damage, not again by the client's Hurt.
-                host.Send("wait 3\nhurtplayer Guest 10 0");
+                host.Send("click Apply & save\nwait 3\nhurtplayer Guest 10 0");
                 Assert.Contains("Guest takes 20 damage from Gnasher (enemy #0); health 80/100", client.Send("sync"));
                 Assert.Contains("Guest takes 20 damage from Gnasher (enemy #0); health 60/100", client.Send("hurtplayer Guest 10 0"));
                 Assert.Matches(@"Player Guest id \d+, actor 2: alive, health 60/100", host.Send("sync\nplayers"));
-                Rule(host, "Damage dealt to players", null);
-                host.Send("wait 3\nhurtplayer Guest 10 0");
+                host.Rule("Damage dealt to players", "Use parent rules");
+                host.Send("click Apply & save\nwait 3\nhurtplayer Guest 10 0");
                 Assert.Contains("Guest takes 10 damage from Gnasher (enemy #0); health 50/100", client.Send("sync"));
                 Assert.Contains("Guest takes 10 damage from Gnasher (enemy #0); health 40/100", client.Send("hurtplayer Guest 10 0"));
             }
@@ -102,11 +87,11 @@ namespace Torvora.Toolkit.Tests
             using (host) using (client)
             {
                 host.Send("key F7\nclick Advanced\nclick Valuables\nclick Oil Painting");
-                Rule(host, "Weight multiplier", 50);
-                host.Send("wait 3");
+                host.Rule("Weight multiplier", "50");
+                host.Send("click Apply & save\nwait 3");
                 Assert.Equal("1.5", OilPaintingMass(client));
-                Rule(host, "Weight multiplier", null);
-                host.Send("wait 3");
+                host.Rule("Weight multiplier", "Use parent rules");
+                host.Send("click Apply & save\nwait 3");
                 Assert.Equal("3", OilPaintingMass(client));
             }
         }
@@ -118,8 +103,8 @@ namespace Torvora.Toolkit.Tests
             using (host) using (client)
             {
                 host.Send("key F7\nclick Advanced\nclick Valuables\nclick Oil Painting");
-                Rule(host, "Weight multiplier", 50);
-                host.Send("click Overview\nwait 3");
+                host.Rule("Weight multiplier", "50");
+                host.Send("click Apply & save\nclick Overview\nwait 3");
                 Assert.Equal("1.5", OilPaintingMass(client));
                 // Disabled: the host sends no rules.
                 host.Send("click Disabled\nwait 3");

@@ -14,22 +14,6 @@ namespace Torvora.Toolkit.Tests
             return game;
         }
 
-        /// <summary>Sets the rule card with this label on the menu page: an option such as On or Linear, or a typed number.</summary>
-        private static void Set(GameRun game, string label, string value)
-        {
-            bool number = value.All(char.IsDigit);
-            for (int attempt = 0; attempt < 2; attempt++)
-            {
-                var lines = game.Send("screen").Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-                int at = lines.FindIndex(l => l == label || l.StartsWith(label + "  "));
-                string controls = lines.Skip(at + 1).First(l => l.Contains("] (") || l.Contains("] ["));
-                var found = Regex.Match(controls, number ? @"\[(\d+)\] \[\d*\]" : @"\[(\d+)\] \(" + Regex.Escape(value) + @"\)");
-                if (found.Success) { game.Send((number ? "type " : "click ") + found.Groups[1].Value + (number ? " " + value : "")); return; }
-                game.Send("click " + Regex.Match(controls, @"\[(\d+)\] \(Set custom value\)").Groups[1].Value);
-            }
-            throw new InvalidOperationException("could not set " + label);
-        }
-
         private record Loot(string Name, int Id, int Value, float Mass, float Durability, float Fragility, bool Unbreakable);
 
         private static Loot[] Valuables(string printed) => Regex.Matches(printed, @"^#\d+ (.+?) \(id (\d+)\)  \$(\d+) / \$\d+  mass ([\d.]+)  durability ([\d.]+)  fragility ([\d.]+)(  unbreakable)?", RegexOptions.Multiline)
@@ -39,14 +23,14 @@ namespace Torvora.Toolkit.Tests
         public void GenerationFollowsAllowMaxCountChanceAndMinimums()
         {
             using var game = Menu("Overview");
-            Set(game, "Maximum valuables per map", "10");
-            Set(game, "Replace excluded valuables", "On");
-            Set(game, "Minimum total loot target", "50000");
-            Set(game, "Maximum generated loot value", "80000");
-            game.Send("click Valuables\nclick Silver Ring"); Set(game, "Allow this valuable", "Off");
-            game.Send("click Pocket Watch"); Set(game, "Maximum valuables per map", "2");
-            game.Send("click Porcelain Cup"); Set(game, "Spawn chance", "50");
-            game.Send("click Mantel Clock"); Set(game, "Minimum count target", "3");
+            game.Rule("Maximum valuables per map", "10");
+            game.Rule("Replace excluded valuables", "On");
+            game.Rule("Minimum total loot target", "50000");
+            game.Rule("Maximum generated loot value", "80000");
+            game.Send("click Valuables\nclick Silver Ring"); game.Rule("Allow this valuable", "Off");
+            game.Send("click Pocket Watch"); game.Rule("Maximum valuables per map", "2");
+            game.Send("click Porcelain Cup"); game.Rule("Spawn chance", "50");
+            game.Send("click Mantel Clock"); game.Rule("Minimum count target", "3");
             game.Send("click Apply & save\nkey F7");
             foreach (int seed in new[] { 3, 7 })
             {
@@ -66,22 +50,22 @@ namespace Torvora.Toolkit.Tests
         public void GenerationCapsAndLootBudget()
         {
             using var game = Menu("Overview");
-            Set(game, "Maximum valuables per map", "3");
+            game.Rule("Maximum valuables per map", "3");
             game.Send("click Apply & save");
             string printed = game.Send("level 1\nvaluables");
             Assert.Equal(3, Valuables(printed).Length);
             Assert.Contains("Global valuable cap reached", printed);
             // The value cap wins over the minimum target: the crossing valuable is cut to the cap, the next slot is refused.
-            Set(game, "Maximum valuables per map", "Game default");
-            Set(game, "Maximum generated loot value", "30000");
-            Set(game, "Minimum total loot target", "50000");
+            game.Rule("Maximum valuables per map", "Game default");
+            game.Rule("Maximum generated loot value", "30000");
+            game.Rule("Minimum total loot target", "50000");
             game.Send("click Apply & save");
             printed = game.Send("wait 6\nlevel 2\nframes 3\nvaluables");
             Assert.Equal(30000, Valuables(printed).Sum(v => v.Value));
             Assert.Contains("Global valuable cap reached", printed);
             Assert.Contains("Minimum loot target not met: $30000 / $50000", printed);
             // Without the cap the minimum lifts each slot until the target is met.
-            Set(game, "Maximum generated loot value", "Game default");
+            game.Rule("Maximum generated loot value", "Game default");
             game.Send("click Apply & save");
             printed = game.Send("level 3\nframes 3\nvaluables");
             Assert.True(Valuables(printed).Sum(v => v.Value) >= 50000, printed);
@@ -92,8 +76,8 @@ namespace Torvora.Toolkit.Tests
         public void SpawnWeightsSteerTheSlots()
         {
             using var game = Menu("Valuables");
-            game.Send("click Brass Lamp"); Set(game, "Relative spawn weight", "0");
-            game.Send("click Crystal Vase"); Set(game, "Relative spawn weight", "300");
+            game.Send("click Brass Lamp"); game.Rule("Relative spawn weight", "0");
+            game.Send("click Crystal Vase"); game.Rule("Relative spawn weight", "300");
             game.Send("click Apply & save\nkey F7");
             var loot = Enumerable.Range(1, 10).SelectMany(seed => Valuables(game.Send("level " + seed + "\nvaluables"))).ToArray();
             Assert.DoesNotContain(loot, v => v.Name == "Brass Lamp");
@@ -105,12 +89,12 @@ namespace Torvora.Toolkit.Tests
         public void ValuesFollowFixedValueAndRange()
         {
             using var game = Menu("Valuables");
-            Set(game, "Fixed spawn value", "4321");
+            game.Rule("Fixed spawn value", "4321");
             game.Send("click Apply & save");
             Assert.All(Valuables(game.Send("level 1\nvaluables")), v => Assert.Equal(4321, v.Value));
-            Set(game, "Fixed spawn value", "Game default");
-            Set(game, "Minimum spawn value", "1000");
-            Set(game, "Maximum value", "1200");
+            game.Rule("Fixed spawn value", "Game default");
+            game.Rule("Minimum spawn value", "1000");
+            game.Rule("Maximum value", "1200");
             game.Send("click Apply & save");
             var loot = Valuables(game.Send("level 2\nvaluables"));
             Assert.All(loot, v => Assert.InRange(v.Value, 1000, 1200));
@@ -121,17 +105,17 @@ namespace Torvora.Toolkit.Tests
         public void ValueOrderFixedThenPercentThenLevelScale()
         {
             using var game = Menu("Valuables");
-            Set(game, "Fixed spawn value", "1000");
-            Set(game, "Value multiplier", "150");
-            Set(game, "Value increase per level", "10");
-            Set(game, "Value growth method", "Linear");
+            game.Rule("Fixed spawn value", "1000");
+            game.Rule("Value multiplier", "150");
+            game.Rule("Value increase per level", "10");
+            game.Rule("Value growth method", "Linear");
             game.Send("click Apply & save\nkey F7");
             Assert.All(Valuables(game.Send("level 1\nvaluables")), v => Assert.Equal(1500, v.Value));
             string level3 = game.Send("extract all\nextract\ndepart\nextract all\nextract\ndepart\nvaluables");
             Assert.Contains("counters reset (level 3)", level3);
             Assert.All(Valuables(level3), v => Assert.Equal(1800, v.Value));
             game.Send("key F7");
-            Set(game, "Value growth method", "Compound");
+            game.Rule("Value growth method", "Compound");
             game.Send("click Apply & save\nkey F7");
             Assert.All(Valuables(game.Send("level 9\nvaluables")), v => Assert.Equal(1815, v.Value));
         }
@@ -141,9 +125,9 @@ namespace Torvora.Toolkit.Tests
         {
             using var game = Menu("Valuables");
             var before = Valuables(game.Send("level 1\nvaluables"));
-            Set(game, "Weight multiplier", "50");
-            Set(game, "Durability multiplier", "200");
-            Set(game, "Fragility multiplier", "50");
+            game.Rule("Weight multiplier", "50");
+            game.Rule("Durability multiplier", "200");
+            game.Rule("Fragility multiplier", "50");
             game.Send("click Apply & save");
             // Several refreshes scale from the originals, never from the last result.
             var changed = Valuables(game.Send("wait 5\nvaluables"));
@@ -153,10 +137,10 @@ namespace Torvora.Toolkit.Tests
                 Assert.Equal(before[i].Durability * 2, changed[i].Durability, .01f);
                 Assert.Equal(before[i].Fragility * .5f, changed[i].Fragility, .01f);
             }
-            Set(game, "Weight multiplier", "25");
+            game.Rule("Weight multiplier", "25");
             game.Send("click Apply & save");
             Assert.Equal(before[0].Mass * .25f, Valuables(game.Send("wait 2.5\nvaluables"))[0].Mass, .01f);
-            foreach (string label in new[] { "Weight multiplier", "Durability multiplier", "Fragility multiplier" }) Set(game, label, "Game default");
+            foreach (string label in new[] { "Weight multiplier", "Durability multiplier", "Fragility multiplier" }) game.Rule(label, "Game default");
             game.Send("click Apply & save");
             Assert.Equal(before, Valuables(game.Send("wait 2.5\nvaluables")).Select(v => v with { Value = before.First(b => b.Id == v.Id).Value }));
         }
@@ -165,8 +149,8 @@ namespace Torvora.Toolkit.Tests
         public void BreakLossRulesAndRemovalAudit()
         {
             using var game = Menu("Valuables");
-            Set(game, "Fixed spawn value", "1000");
-            Set(game, "Value lost from impacts", "50");
+            game.Rule("Fixed spawn value", "1000");
+            game.Rule("Value lost from impacts", "50");
             game.Send("click Apply & save");
             var loot = Valuables(game.Send("level 1\nvaluables"));
             int target = Array.FindIndex(loot, v => !v.Unbreakable && v.Name != "Silver Ring");
@@ -174,7 +158,7 @@ namespace Torvora.Toolkit.Tests
             int lossBeforeRules = int.Parse(hit.Groups[1].Value);
             Assert.True(lossBeforeRules > 0);
             Assert.InRange(1000 - int.Parse(hit.Groups[2].Value), lossBeforeRules / 2 - 1, lossBeforeRules / 2 + 1);
-            Set(game, "Protect from impact breakage", "On");
+            game.Rule("Protect from impact breakage", "On");
             game.Send("click Apply & save");
             int kept = Valuables(game.Send("valuables"))[target].Value;
             Assert.Contains("-> $" + kept, game.Send("hit " + target + " 20"));
@@ -188,11 +172,11 @@ namespace Torvora.Toolkit.Tests
             using var game = Menu("Valuables");
             var loot = Valuables(game.Send("level 1\nvaluables"));
             string banned = loot[0].Name;
-            game.Send("click " + banned); Set(game, "Allow this valuable", "Off");
+            game.Send("click " + banned); game.Rule("Allow this valuable", "Off");
             game.Send("click Apply & save\nclick Developer\nclick Remove disallowed valuables");
             var left = Valuables(game.Send("valuables"));
             Assert.Equal(loot.Where(v => v.Name != banned).Select(v => v.Id), left.Select(v => v.Id));
-            game.Send("click Overview"); Set(game, "Maximum valuables per map", "2");
+            game.Send("click Overview"); game.Rule("Maximum valuables per map", "2");
             game.Send("click Apply & save\nclick Developer\nclick Remove excess valuables");
             Assert.Equal(left.Select(v => v.Id).OrderBy(id => id).Take(2), Valuables(game.Send("valuables")).Select(v => v.Id));
             Assert.Contains("Explicit valuable cleanup requested for " + (left.Length - 2) + " objects", game.Output);
