@@ -11,7 +11,7 @@ namespace Torvora.Toolkit.Tests
     /// <summary>Plays the stand-in game with the built plugin installed, as the README's start does: a whole script, or command by command.</summary>
     internal sealed class GameRun : IDisposable
     {
-        internal static readonly string Root = FindRoot();
+        internal static readonly string Root = FindRoot(), Plugin = Path.Combine(Root, "bin/Debug/net10.0/Torvora.Toolkit.dll");
         internal string Folder { get; } = Path.Combine(Path.GetTempPath(), "toolkit-test-" + Guid.NewGuid().ToString("N"));
         internal string Output { get; private set; } = "";
         private Process game;
@@ -32,7 +32,7 @@ namespace Torvora.Toolkit.Tests
         internal GameRun Start(params string[] args)
         {
             Directory.CreateDirectory(File("BepInEx/plugins"));
-            System.IO.File.Copy(Path.Combine(Root, "src/bin/Debug/net10.0/Torvora.Toolkit.dll"), File("BepInEx/plugins/Torvora.Toolkit.dll"), true);
+            System.IO.File.Copy(Plugin, File("BepInEx/plugins/Torvora.Toolkit.dll"), true);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(Root, "stubs/Game/bin/Debug/net10.0/Game.dll"));
             foreach (var a in new[] { "--folder", Folder }) start.ArgumentList.Add(a);

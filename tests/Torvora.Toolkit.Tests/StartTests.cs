@@ -13,7 +13,7 @@ namespace Torvora.Toolkit.Tests
         /// <summary>A constant of the built plugin (the legacy GUID and folder), read from its metadata.</summary>
         private static string Constant(string name)
         {
-            using var pe = new PEReader(File.OpenRead(Path.Combine(GameRun.Root, "src/bin/Debug/net10.0/Torvora.Toolkit.dll")));
+            using var pe = new PEReader(File.OpenRead(GameRun.Plugin));
             var metadata = pe.GetMetadataReader();
             var field = metadata.FieldDefinitions.Select(metadata.GetFieldDefinition).First(f => metadata.GetString(f.Name) == name);
             var blob = metadata.GetBlobReader(metadata.GetConstant(field.GetDefaultValue()).Value);
