@@ -13,7 +13,6 @@ namespace BepInEx
     {
         public ConfigFile Config { get; }
         public ManualLogSource Logger { get; }
-        public PluginInfo Info { get; }
 
         /// <summary>Reads the plugin's own [BepInPlugin]; the config file is written by the first Bind, not here, so a plugin can still migrate an older file into place.</summary>
         protected BaseUnityPlugin()
@@ -21,7 +20,6 @@ namespace BepInEx
             var metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin] attribute.");
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info)) info = new PluginInfo { Metadata = metadata };
             info.Instance = this;
-            Info = info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
             Logger = new ManualLogSource(metadata.Name);
         }

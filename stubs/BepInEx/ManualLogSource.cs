@@ -16,7 +16,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogMessage(object data) => Log("Message", data);
         public void LogInfo(object data) => Log("Info", data);
-        public void LogDebug(object data) => Log("Debug", data);
 
         /// <summary>Writes "[Level  :Source] text" to the console and appends it to LogOutput.log when the BepInEx folder exists.</summary>
         internal void Log(string level, object data)

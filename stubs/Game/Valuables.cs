@@ -84,7 +84,6 @@ public class ValuableDirector : MonoBehaviour
             while (pick >= SlotWeights[volume]) pick -= SlotWeights[volume++];
             if (lists[volume].Count == 0) continue;
             var place = new GameObject("Valuable Volume " + slot).AddComponent<ValuableVolume>();
-            place.volumeType = (Volume)volume;
             place.transform.position = new Vector3(3f * slot, 0f, 10f + volume);
             SpawnValuable(lists[volume][Random.Range(0, lists[volume].Count)], place);
         }
@@ -102,10 +101,9 @@ public class ValuableDirector : MonoBehaviour
     }
 }
 
-/// <summary>A slot of the level: the place and volume where the director puts one valuable.</summary>
+/// <summary>A slot of the level: the place where the director puts one valuable.</summary>
 public class ValuableVolume : MonoBehaviour
 {
-    public ValuableDirector.Volume volumeType;
 }
 
 public class ValuableObject : MonoBehaviour

@@ -88,7 +88,7 @@ namespace Photon.Pun
             return new JObject { ["t"] = "room", ["master"] = 1, ["players"] = players };
         }
 
-        /// <summary>Host: delivers an event to TargetActors when given, else to Others, All or the master.</summary>
+        /// <summary>Host: delivers an event to TargetActors when given, else to Others or All.</summary>
         private void Route(JObject message)
         {
             int sender = (int)message["sender"];

@@ -18,8 +18,6 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; } = new Player { ActorNumber = -1, IsLocal = true, NickName = "Player" };
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
-        /// <summary>True outside a room: the game plays alone and counts as master.</summary>
-        public static bool OfflineMode => !InRoom;
         public static bool IsConnected => session != null && session.Connected;
         public static bool IsMasterClient => !InRoom || CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static string NickName { get => LocalPlayer.NickName; set => LocalPlayer.NickName = value; }
@@ -85,7 +83,7 @@ namespace Photon.Pun
             if (InRoom) throw new InvalidOperationException("Already in a room");
             session = open();
             LocalPlayer.ActorNumber = (int)session.Welcome["you"];
-            CurrentRoom = new Room { Name = "127.0.0.1:" + port };
+            CurrentRoom = new Room();
             ApplyRoom(session.Welcome);
         }
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
-using Photon.Pun;
 
 namespace Photon.Realtime
 {
@@ -13,12 +12,10 @@ namespace Photon.Realtime
         /// <summary>Always false: a player who leaves is removed at once.</summary>
         public bool IsInactive { get; protected internal set; }
         public bool IsLocal { get; internal set; }
-        public bool IsMasterClient => PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.MasterClientId == ActorNumber : IsLocal;
     }
 
     public class Room
     {
-        public string Name { get; internal set; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int MasterClientId { get; internal set; }
     }
@@ -27,12 +24,10 @@ namespace Photon.Realtime
     {
         /// <summary>Raised on the main thread, from PhotonNetwork.Service.</summary>
         public event Action<EventData> EventReceived;
-        public Player LocalPlayer => PhotonNetwork.LocalPlayer;
-        public Room CurrentRoom => PhotonNetwork.CurrentRoom;
         internal void Deliver(EventData data) => EventReceived?.Invoke(data);
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions
     {

@@ -68,9 +68,6 @@ namespace UnityEngine
         {
             while (!co.done)
             {
-                if (co.waitFor != null && !co.waitFor.done) return;
-                if (co.waitUntil > Time.time) return;
-                co.waitFor = null;
                 var top = co.stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
@@ -84,9 +81,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case IEnumerator nested: co.stack.Push(nested); continue;
-                    case Coroutine other: co.waitFor = other; return;
-                    case WaitForSeconds w: co.waitUntil = Time.time + w.seconds; return;
-                    case WaitForSecondsRealtime w: co.waitUntil = Time.time + w.seconds; return;
                     default: return;
                 }
             }
@@ -117,8 +111,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => time;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime => 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         internal static void Advance(float seconds) { deltaTime = seconds; time += seconds; frameCount++; }
     }
@@ -128,13 +120,12 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         private static readonly bool[] mouse = new bool[3];
         private static readonly bool[] mouseDown = new bool[3];
-        public static Vector3 mousePosition { get; set; }
+        public static Vector3 mousePosition { get; }
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => mouse[button];
         public static bool GetMouseButtonDown(int button) => mouseDown[button];
-        public static bool anyKeyDown => down.Count > 0 || mouseDown.Any(x => x);
 
         /// <summary>Host side: the key goes down for the next frame and up after it.</summary>
         public static void PressKey(KeyCode key) { down.Add(key); held.Add(key); }
@@ -148,7 +139,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; } = CursorLockMode.Locked;
@@ -164,11 +155,7 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isFocused => true;
-        public static bool isPlaying => true;
-        public static string version => "1.0";
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
-        public static void Quit() => Quitting = true;
-        public static bool Quitting { get; private set; }
     }
 
     public static class Debug
@@ -177,8 +164,6 @@ namespace UnityEngine
         public static event Action<string, string> Logged;
         private static void Write(string level, object message) { if (Logged != null) Logged(level, message?.ToString()); else Console.WriteLine("[" + level + "] " + message); }
         public static void Log(object message) => Write("Info", message);
-        public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception e) => Write("Error", e);
     }
 

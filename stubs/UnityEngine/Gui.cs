@@ -4,9 +4,9 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum FontStyle { Normal, Bold, BoldAndItalic = 3 }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }
 
     public class Event
     {

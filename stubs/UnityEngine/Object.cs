@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -58,7 +58,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object o) => DestroyImmediate(o);
-        public static void Destroy(Object o, float delay) => DestroyImmediate(o);
         public static void DestroyImmediate(Object o)
         {
             if (o == null) return;
@@ -83,22 +82,18 @@ namespace UnityEngine
         private bool selfActive = true;
         internal Scene sceneOf;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] types)
+        public GameObject(string name)
         {
             this.name = name;
             sceneOf = SceneManager.GetActiveScene();
             AddComponent(typeof(Transform));
             EngineLoop.Register(this);
-            foreach (Type t in types) AddComponent(t);
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public Scene scene => sceneOf;
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => !destroyed && selfActive && sceneOf.IsValid() && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag { get; set; } = "Untagged";
 
         public void SetActive(bool value)
         {
@@ -126,12 +121,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
-        public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
         {
@@ -165,7 +156,7 @@ namespace UnityEngine
         }
         private GameObject CloneTree(Dictionary<Object, Object> map, Transform parent)
         {
-            var copy = new GameObject(name) { tag = tag };
+            var copy = new GameObject(name);
             copy.sceneOf = SceneManager.GetActiveScene();
             map[this] = copy;
             map[transform] = copy.transform;
@@ -210,17 +201,10 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
-        public string tag => gameObject.tag;
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public Component GetComponentInChildren(Type type) => gameObject.GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => gameObject.GetComponentInChildren(type, includeInactive);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         internal override void OnDestroyed()
@@ -238,14 +222,9 @@ namespace UnityEngine
         private readonly List<Transform> children = new List<Transform>();
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public Transform parent { get => parentOf; set => SetParent(value); }
+        public Vector3 forward { get => rotation * Vector3.forward; }
+        public Transform parent { get => parentOf; }
         public Transform root => parentOf == null ? this : parentOf.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -279,17 +258,11 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabledOf && gameObject != null && gameObject.activeInHierarchy && !destroyed;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal float waitUntil;
-        internal Coroutine waitFor;
         internal bool done;
     }
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float seconds; public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -305,9 +278,7 @@ namespace UnityEngine
             EngineLoop.Step(this, co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) { if (co == null) return; co.done = true; coroutines.Remove(co); }
         public void StopAllCoroutines() { foreach (var co in coroutines) co.done = true; coroutines.Clear(); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -320,8 +291,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public class ScriptableObject : Object

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static string Screen { get; private set; } = "";
         /// <summary>Why the last dropped input was dropped, or null.</summary>
         public static string LastError { get; private set; }
-        public static bool HasPending => queue.Count > 0;
 
         /// <summary>Clicks control n (a button or a toggle) in the next pass that draws it.</summary>
         public static void Click(int n) => queue.Add(new QueuedInput { control = n });
