@@ -96,7 +96,7 @@ namespace Photon.Pun
             int[] targets = message["to"]?.ToObject<int[]>();
             foreach (int actor in joined.Keys.Prepend(1).ToList())
             {
-                bool receives = targets != null ? targets.Contains(actor) : group == ReceiverGroup.All || (group == ReceiverGroup.Others ? actor != sender : actor == 1);
+                bool receives = targets != null ? targets.Contains(actor) : group == ReceiverGroup.All || actor != sender;
                 if (!receives) continue;
                 if (actor == 1) Incoming.Enqueue(message);
                 else joined[actor].Write(message);
