@@ -93,12 +93,6 @@ public sealed partial class Plugin : BaseUnityPlugin
         public const string PublicName = "Torvora's Toolkit", Version = Plugin.Version;
     }
 
-    /// <summary>
-    /// True while the name still has room under the assigned caps: the same test EnemyPlan makes
-    /// for a one-member group, so the per-type and the global "max assigned" both hold.
-    /// </summary>
-    bool Room(Dictionary<string, int> counts, string n) => GroupAllowed(new[] { n }, counts, counts.Values.Sum());
-
     void Developer()
     {
         AutomatedTestsMenu();

@@ -52,7 +52,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // A setup found in no tier may be replaced by any group from any tier.
                 string tier = tiers.FirstOrDefault(t => Items(Get(director, t)).Contains(old));
                 var candidates = (tier == null ? singles : singles.Where(x => Items(Get(director, tier)).Contains(x.Setup)).ToArray())
-                    .Where(x => x.Names.Any(n => R("enemy", n, "allow") != 0 && Room(used, n)));
+                    .Where(x => GroupAllowed(x.Names, used, total));
                 // A multi-member group uses the highest weight among its members. Members with no
                 // weight count as 100.
                 var selected = Weighted(candidates, x => x.Names.Max(n => R("enemy", n, "spawn weight", 100)));
@@ -95,9 +95,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         // It stops early when Weighted finds nothing to pick.
         while (chosen.Count < 500)
         {
-            // A group qualifies when at least one of its members is allowed and still has room in
-            // the assigned counts.
-            var eligible = singles.Where(x => x.Names.Any(n => R("enemy", n, "allow") != 0 && Room(assigned, n)) && x.Names.Any(n => R("enemy", n, "allow") == 0 || ReadCount(assigned, n) < ReadCount(assigned, n) + R("enemy", n, "max count", ReadCount(assigned, n)))).ToArray();
+            // A group qualifies when it fits the assigned caps as a whole and all its members are
+            // allowed (GroupAllowed), and at least one of its members is already in the plan.
+            var eligible = singles.Where(x => GroupAllowed(x.Names, assigned, assigned.Values.Sum()) && x.Names.Any(n => R("enemy", n, "allow") == 0 || ReadCount(assigned, n) < ReadCount(assigned, n) + R("enemy", n, "max count", ReadCount(assigned, n)))).ToArray();
             // When min assigned is not configured, this is always empty, so the loop only tops up
             // to the limit.
             var needed = mins ? eligible.Where(x => x.Names.Any(n => ReadCount(assigned, n) < R("enemy", n, "min assigned", 0))).ToArray() : eligible.Take(0).ToArray();

@@ -155,8 +155,22 @@ namespace Torvora.Toolkit.Tests
         }
 
         [Fact]
-        public void PlanRewriteHoldsTheGlobalCapAndReplacesExcludedGroups()
+        public void PlanRewriteHoldsTheAssignedCapsForWholeGroupsAndReplacesExcludedGroups()
         {
+            // Native plan of seed 3: Gnasher, Mite x3, Shade. A Mite x3 group fits neither cap once three Mites are in:
+            // the weighted redraw (global cap) and the fill loop for a minimum (per-type cap) both leave it out.
+            using (var global = new GameRun().StartWith("{\"enemy/*/max assigned\": 4, \"enemy/Gnasher/spawn weight\": 0}"))
+            {
+                string level = global.Send("level 3\nenemies");
+                Assert.Contains("Generation plan: 3 groups -> 1 groups / 3 identified enemies.", level);
+                Assert.Contains("3 enemies", level);
+            }
+            using (var perType = new GameRun().StartWith("{\"enemy/Mite/max assigned\": 4, \"enemy/Mite/min assigned\": 4}"))
+            {
+                string level = perType.Send("level 3\nenemies");
+                Assert.Contains("Generation target not met for Mite: 3 / 4;", level);
+                Assert.Equal(3, Regex.Matches(level, @"#\d+ Mite").Count);
+            }
             using var game = new GameRun().StartWith("{\"enemy/*/max assigned\": 2, \"enemy/Mite/spawn chance percent\": 0, \"enemy/*/replace excluded\": 1}");
             foreach (string seed in new[] { "5", "10" })
             {
