@@ -190,9 +190,10 @@ public sealed partial class Plugin : BaseUnityPlugin
             if (!Active(p)) { Qa("FAIL", c.Label, "The subject could not be spawned again"); yield break; }
             var known = new HashSet<int>(QaOrbObjects().Select(ID));
             int drops = life.Drops;
+            float despawned = life.DespawnedAt;
             Kill(p);
             // An allowed drop ends once its orb has a value; a refused one one second after the
-            // subject went down.
+            // subject went down, seen by its despawn time even when it is active again at once.
             until = Time.realtimeSinceStartup + 5f;
             float quiet = float.MaxValue;
             object orb = null;
@@ -200,7 +201,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             {
                 yield return null;
                 if (orb == null) { orb = QaOrbObjects().FirstOrDefault(x => !known.Contains(ID(x))); if (orb != null) testOrbs.Add(orb); }
-                if (c.Value < 0 && quiet == float.MaxValue && !Active(p)) quiet = Time.realtimeSinceStartup + 1f;
+                if (c.Value < 0 && quiet == float.MaxValue && (!Active(p) || life.DespawnedAt != despawned)) quiet = Time.realtimeSinceStartup + 1f;
             }
             float value = orb == null ? 0 : F(orb, "dollarValueCurrent", 0);
             bool passed = c.Value < 0 ? orb == null && life.Drops == drops : orb != null && Math.Abs(value - c.Value) < 0.5f && life.Drops == drops + 1;
