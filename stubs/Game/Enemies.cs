@@ -37,7 +37,7 @@ public class EnemyDirector : MonoBehaviour
         ("Howler", 3, 1, 350, 3.5f, 40, OrbSize.Big, 3),
     };
 
-    private List<EnemySetup>[] Tiers() => new[] { enemiesDifficulty1, enemiesDifficulty2, enemiesDifficulty3 };
+    internal List<EnemySetup>[] Tiers() => new[] { enemiesDifficulty1, enemiesDifficulty2, enemiesDifficulty3 };
 
     private void Awake()
     {
@@ -262,10 +262,6 @@ public class EnemyValuable : ValuableObject
             prefabs[size] = prefab = ValuableDirector.MakePrefab<EnemyValuable>("Soul Orb " + size, Values[(int)size].Min, Values[(int)size].Max, 1f, 40f, 80f, false);
         return prefab;
     }
-
-    /// <summary>Declared on the orb as well, so a call made by name on the orb's own type finds it.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void DollarValueSetLogic() => base.DollarValueSetLogic();
 }
 
 public static class EnemyCommands

@@ -138,7 +138,7 @@ public class NetworkSync : MonoBehaviour
             if (!enemies.Remove(e.View, out var p) || p.enemyName != e.Name)
             {
                 if (p) Object.Destroy(p.gameObject);
-                var prefab = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }.SelectMany(t => t).SelectMany(s => s.spawnObjects).FirstOrDefault(o => o.GetComponent<EnemyParent>().enemyName == e.Name);
+                var prefab = director.Tiers().SelectMany(t => t).SelectMany(s => s.spawnObjects).FirstOrDefault(o => o.GetComponent<EnemyParent>().enemyName == e.Name);
                 if (prefab == null) { order.Add(null); continue; }
                 p = Object.Instantiate(prefab, new Vector3(20f + 4f * order.Count, 0f, 30f), Quaternion.identity).GetComponent<EnemyParent>();
                 p.photonView.ViewID = e.View;
@@ -163,8 +163,7 @@ public class NetworkSync : MonoBehaviour
             {
                 if (v) Object.Destroy(v.gameObject);
                 var prefab = i.Orb ? Enum.TryParse(i.Name.Replace("Soul Orb ", ""), out OrbSize size) ? EnemyValuable.Prefab(size) : null
-                    : new[] { ValuableDirector.instance.tinyValuables, ValuableDirector.instance.smallValuables, ValuableDirector.instance.mediumValuables, ValuableDirector.instance.bigValuables,
-                        ValuableDirector.instance.wideValuables, ValuableDirector.instance.tallValuables, ValuableDirector.instance.veryTallValuables }.SelectMany(l => l).FirstOrDefault(r => r.PrefabName == i.Name)?.Prefab;
+                    : ValuableDirector.instance.Lists().SelectMany(l => l).FirstOrDefault(r => r.PrefabName == i.Name)?.Prefab;
                 if (prefab == null) continue;
                 v = Object.Instantiate(prefab, new Vector3(i.X, i.Y, i.Z), Quaternion.identity).GetComponent<ValuableObject>();
                 v.photonView.ViewID = i.View;

@@ -41,7 +41,7 @@ public static class Program
         if (folder == null || usage) { Console.Error.WriteLine("usage: Game --folder <game folder> [--with-mod NAME]... [--seed N] [--name PLAYER]"); return 2; }
         BepInEx.Paths.SetGameFolder(folder);
         InstallMods(mods);
-        CreateManagers(seed);
+        CreateManagers();
         BepInEx.Bootstrap.Chainloader.Start();
         var game = typeof(Program).Assembly;
         foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a == game || a.GetReferencedAssemblies().Any(n => n.Name == game.GetName().Name)))
@@ -73,10 +73,10 @@ public static class Program
 
     public static void Frames(int count) { for (int i = 0; i < count; i++) EngineLoop.Frame(); }
 
-    /// <summary>Copies the DLLs of each requested mod (GAME_MODS_FOLDER or mods/ next to Game.dll, one folder per mod) into BepInEx/plugins; removes those of the others.</summary>
+    /// <summary>Copies the DLLs of each requested mod (mods/ next to Game.dll, one folder per mod) into BepInEx/plugins; removes those of the others.</summary>
     private static void InstallMods(List<string> wanted)
     {
-        string root = Environment.GetEnvironmentVariable("GAME_MODS_FOLDER") ?? Path.Combine(AppContext.BaseDirectory, "mods");
+        string root = Path.Combine(AppContext.BaseDirectory, "mods");
         if (Directory.Exists(root))
             foreach (string folder in Directory.GetDirectories(root).Where(f => !wanted.Contains(Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)))
                 foreach (string dll in Directory.GetFiles(folder, "*.dll")) File.Delete(Path.Combine(BepInEx.Paths.PluginPath, Path.GetFileName(dll)));
@@ -97,7 +97,7 @@ public static class Program
         return go.AddComponent<T>();
     }
 
-    private static void CreateManagers(int seed)
+    private static void CreateManagers()
     {
         Persistent<NetworkRunner>("Network");
         Persistent<NetworkSync>("Network Sync");

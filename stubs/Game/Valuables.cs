@@ -44,7 +44,7 @@ public class ValuableDirector : MonoBehaviour
         ("Grandfather Clock", Volume.VeryTall, 5000, 10000, 15f, 60, 80, false),
     };
 
-    private List<PrefabRef>[] Lists() => new[] { tinyValuables, smallValuables, mediumValuables, bigValuables, wideValuables, tallValuables, veryTallValuables };
+    internal List<PrefabRef>[] Lists() => new[] { tinyValuables, smallValuables, mediumValuables, bigValuables, wideValuables, tallValuables, veryTallValuables };
 
     private void Awake()
     {
@@ -133,7 +133,7 @@ public class ValuableObject : MonoBehaviour
 
     /// <summary>Draws the value once, in whole dollars, from the prefab's range.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void DollarValueSetLogic()
+    public void DollarValueSetLogic()
     {
         if (dollarValueSet) return;
         dollarValueOriginal = (float)Math.Round(Random.Range(valueMin, valueMax));

@@ -14,8 +14,6 @@ namespace UnityEngine
         public const float FrameSeconds = 0.05f;
         private static readonly List<GameObject> objects = new List<GameObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        /// <summary>Runs after LateUpdate with the OnGUI passes in between; the IMGUI stand-in runs them for Layout and Repaint.</summary>
-        public static Action<Action> GuiPass = TextGui.Pass;
 
         internal static void Register(GameObject go) => objects.Add(go);
         internal static void Unregister(GameObject go) => objects.Remove(go);
@@ -94,7 +92,7 @@ namespace UnityEngine
             foreach (var b in Running()) if (b.started) Send(b, "Update");
             foreach (var b in Running()) foreach (var co in b.coroutines.ToList()) if (b.isActiveAndEnabled) Step(b, co);
             foreach (var b in Running()) if (b.started) Send(b, "LateUpdate");
-            GuiPass(() => { foreach (var b in Running()) if (b.started) Send(b, "OnGUI"); });
+            TextGui.Pass(() => { foreach (var b in Running()) if (b.started) Send(b, "OnGUI"); });
             Input.EndFrame();
         }
 
@@ -133,6 +131,7 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool pressed) { if (pressed && !mouse[button]) mouseDown[button] = true; mouse[button] = pressed; }
         internal static void EndFrame()
         {
+            up.Clear();
             foreach (var k in down) if (held.Remove(k)) up.Add(k);
             down.Clear();
             Array.Clear(mouseDown, 0, mouseDown.Length);

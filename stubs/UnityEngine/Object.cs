@@ -137,11 +137,10 @@ namespace UnityEngine
             found.AddRange(GetComponents(type));
             foreach (Transform child in transform) child.gameObject.Collect(type, includeInactive, found);
         }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
+        public Component GetComponentInParent(Type type)
         {
             for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
+                if (t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
             return null;
         }
         public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T));
@@ -225,8 +224,7 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; }
         public Transform parent { get => parentOf; }
         public Transform root => parentOf == null ? this : parentOf.root;
-        public void SetParent(Transform p) => SetParent(p, true);
-        public void SetParent(Transform p, bool worldPositionStays)
+        public void SetParent(Transform p)
         {
             parentOf?.children.Remove(this);
             parentOf = p;

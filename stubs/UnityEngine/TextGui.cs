@@ -32,7 +32,7 @@ namespace UnityEngine
         /// <summary>Types into control n: a text field returns the text, a slider the number, a toggle flips.</summary>
         public static void Type(int n, string text) => queue.Add(new QueuedInput { control = n, text = text ?? "" });
 
-        /// <summary>Runs the frame's OnGUI calls for Layout, then for Repaint; set as EngineLoop.GuiPass.</summary>
+        /// <summary>Runs the frame's OnGUI calls for Layout, then for Repaint, after LateUpdate.</summary>
         internal static void Pass(Action draw)
         {
             due = queue.FirstOrDefault();

@@ -40,7 +40,6 @@ namespace UnityEngine.EventSystems
         public void Process()
         {
             foreach (Button button in clicks.ToList()) if (button) button.Press();
-            clicks.Clear();
         }
     }
 }
