@@ -84,7 +84,7 @@ namespace Torvora.Toolkit {
             // Runs in both Update and LateUpdate, so cursor changes made in between are
             // overridden.
             if(Cursor.lockState!=CursorLockMode.None)Cursor.lockState=CursorLockMode.None;
-            if(Cursor.visible)Cursor.visible=false;
+            if(!Cursor.visible)Cursor.visible=true;
         }
         private void LateUpdate(){if(open)MaintainMenuCursor();}
         void Close(){if(!open)return;open=false;BeginInputRelease();Cursor.lockState=oldLock;Cursor.visible=oldVisible;} void OnDisable(){qaCancel=true;qaOverrides=null;Close();inputReleasePending=false;}

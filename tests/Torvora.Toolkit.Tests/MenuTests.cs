@@ -14,7 +14,7 @@ namespace Torvora.Toolkit.Tests
             using var game = new GameRun().Start();
             string simple = game.Send("key F7\nscreen\ncursor");
             Assert.Contains("[1] (Simple)*  [2] (Advanced)", simple);
-            Assert.Contains("Cursor: None, hidden", simple);
+            Assert.Contains("Cursor: None, shown", simple);
             Assert.DoesNotContain("(Diagnostics)", simple);
             foreach (string tab in new[] { "Monsters", "Valuables", "Escape", "Dashboard", "Profiles", "Developer", "Overview" })
                 Assert.Matches("\\(" + tab + "\\)\\*\n(.*\n)*" + tab + "\n", game.Send("click " + tab + "\nscreen"));
