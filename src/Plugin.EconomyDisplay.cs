@@ -32,7 +32,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
  /// original, unmigrated master broadcasts. Final views are flushed at once instead of waiting for
  /// the next send.
  /// </summary>
- void PublishEconomyView(EconomyView view){if(!Host())return;view.Sequence=++economySequence;AcceptEconomyView(view);if(authorityRoom!=null&&!migrated&&PhotonNetwork.IsMasterClient){PhotonNetwork.RaiseEvent(173,new object[]{EconomyDisplayMagic,JsonConvert.SerializeObject(view)},new RaiseEventOptions{Receivers=ReceiverGroup.Others},SendOptions.SendReliable);if(view.Final)PhotonNetwork.SendAllOutgoingCommands();}}
+ void PublishEconomyView(EconomyView view){if(!Host())return;view.Sequence=++economySequence;AcceptEconomyView(view);if(authorityRoom!=null&&!migrated&&PhotonNetwork.IsMasterClient){PhotonNetwork.RaiseEvent(RulesEvent,new object[]{EconomyDisplayMagic,JsonConvert.SerializeObject(view)},new RaiseEventOptions{Receivers=ReceiverGroup.Others},SendOptions.SendReliable);if(view.Final)PhotonNetwork.SendAllOutgoingCommands();}}
  /// <summary>
  /// A final view replaces the live one and shows for at most 14 painted seconds inside a 90-second
  /// window. A live view expires after 5s unless it is republished.

@@ -93,7 +93,7 @@ namespace Torvora.Toolkit
                             Block("Client rule snapshot exceeds safe size; reduce custom physics rules.");
                         else
                         {
-                            PhotonNetwork.RaiseEvent(173, new object[] { WireMagic, wireText }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+                            PhotonNetwork.RaiseEvent(RulesEvent, new object[] { WireMagic, wireText }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
                             previousWire = wireText;
                         }
                     }
@@ -126,7 +126,7 @@ namespace Torvora.Toolkit
 
         void ReceiveRules(EventData ev)
         {
-            if (ev.Code != 173 || !(ev.CustomData is object[] data) || data.Length != 2 || !(data[0] is string magic) || !(data[1] is string body) || body.Length > 24000) return;
+            if (ev.Code != RulesEvent || !(ev.CustomData is object[] data) || data.Length != 2 || !(data[0] is string magic) || !(data[1] is string body) || body.Length > 24000) return;
             try
             {
                 ObserveRoom();
@@ -158,7 +158,7 @@ namespace Torvora.Toolkit
                 if (Time.unscaledTime >= ackAt)
                 {
                     ackAt = Time.unscaledTime + 5f;
-                    PhotonNetwork.RaiseEvent(173, new object[] { WireAck, Version }, new RaiseEventOptions { TargetActors = new[] { initialMaster } }, SendOptions.SendReliable);
+                    PhotonNetwork.RaiseEvent(RulesEvent, new object[] { WireAck, Version }, new RaiseEventOptions { TargetActors = new[] { initialMaster } }, SendOptions.SendReliable);
                 }
             }
             catch (Exception ex) { Error("Remote rules", ex); }
@@ -353,7 +353,7 @@ namespace Torvora.Toolkit
             // This first host sample is compared with a second one at the end, to tell whether
             // host stats moved during collection. Replies are awaited for 6 seconds.
             auditResponses.Clear(); auditHost = ObserveNetwork(auditNonce); auditDeadline = Time.unscaledTime + 6;
-            PhotonNetwork.RaiseEvent(173, new object[] { AuditRequestMagic, auditNonce }, new RaiseEventOptions { TargetActors = auditActors }, SendOptions.SendReliable);
+            PhotonNetwork.RaiseEvent(RulesEvent, new object[] { AuditRequestMagic, auditNonce }, new RaiseEventOptions { TargetActors = auditActors }, SendOptions.SendReliable);
             auditStatus = "Waiting for observations from " + auditActors.Length + " client(s)";
         }
 
@@ -366,7 +366,7 @@ namespace Torvora.Toolkit
                 try
                 {
                     string reply = JsonConvert.SerializeObject(ObserveNetwork(body));
-                    if (reply.Length <= 24000) PhotonNetwork.RaiseEvent(173, new object[] { AuditReplyMagic, reply }, new RaiseEventOptions { TargetActors = new[] { initialMaster } }, SendOptions.SendReliable);
+                    if (reply.Length <= 24000) PhotonNetwork.RaiseEvent(RulesEvent, new object[] { AuditReplyMagic, reply }, new RaiseEventOptions { TargetActors = new[] { initialMaster } }, SendOptions.SendReliable);
                 }
                 catch (Exception ex) { Error("Client audit observation", ex); }
                 return;

@@ -362,7 +362,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         var key = (type, name); if (fieldCache.TryGetValue(key, out var cached)) return cached;
         // DeclaredOnly makes each type contribute its own fields, so base types are walked
         // explicitly. A null result is cached too, so a missing field is not searched again.
-        for (var t = type; t != null; t = t.BaseType) { cached = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly | BindingFlags.Static); if (cached != null) break; }
+        for (var t = type; t != null; t = t.BaseType) { cached = t.GetField(name, MemberFlags); if (cached != null) break; }
         fieldCache[key] = cached; return cached;
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
  /// Misses are cached as null as well. Base types are walked because of DeclaredOnly, and the
  /// most-derived match wins.
  /// </summary>
- private static System.Reflection.PropertyInfo CachedProperty(Type type,string name){(Type,string) key=(type,name); if(propertyCache.TryGetValue(key,out System.Reflection.PropertyInfo found))return found; for(Type current=type;current!=null&&found==null;current=current.BaseType)found=current.GetProperties(System.Reflection.BindingFlags.DeclaredOnly|System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.Static).FirstOrDefault(x=>x.Name==name&&x.GetIndexParameters().Length==0&&x.GetGetMethod(true)!=null); propertyCache[key]=found; return found;}
+ private static System.Reflection.PropertyInfo CachedProperty(Type type,string name){(Type,string) key=(type,name); if(propertyCache.TryGetValue(key,out System.Reflection.PropertyInfo found))return found; for(Type current=type;current!=null&&found==null;current=current.BaseType)found=current.GetProperties(MemberFlags).FirstOrDefault(x=>x.Name==name&&x.GetIndexParameters().Length==0&&x.GetGetMethod(true)!=null); propertyCache[key]=found; return found;}
  /// <summary>
  /// Passing a Type reads static members, and instance members read through a Type give null. A
  /// field wins over a property of the same name.
@@ -83,7 +83,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
   Hook("ValuableDirector","SpawnValuable",2,nameof(BeforeLoot),nameof(AfterLoot),nameof(FinalLoot));Hook("ValuableObject","Awake",0,null,nameof(ValuableAwake));Hook("ValuableObject","DollarValueSetLogic",0,nameof(ValuePrefix),nameof(ValuePostfix));
   Hook("ExtractionPoint","StateComplete",0,nameof(BeforeExtraction),nameof(AfterExtraction));
   Hook("ExtractionPoint","StateTaxReturn",0,nameof(BeforeExtraction),nameof(AfterExtraction));
-  Hook("TruckScreenText","GotoNextLevel",0,nameof(BeforeDeparture),null);InstallInputIsolation();InstallMultiplayerAndEconomy();InstallExtendedGeneration();Log("Torvora's Toolkit 1.0.1 loaded; defaults preserve vanilla.");}
+  Hook("TruckScreenText","GotoNextLevel",0,nameof(BeforeDeparture),null);InstallInputIsolation();InstallMultiplayerAndEconomy();InstallExtendedGeneration();Log("Torvora's Toolkit "+Version+" loaded; defaults preserve vanilla.");}
  /// <summary>
  /// Overloads are told apart by parameter count, and anything other than exactly one match fails. A
  /// failure is recorded and the other hooks still install. The despawn and spawn-RPC prefixes and
