@@ -134,14 +134,14 @@ namespace Torvora.Toolkit
             if (__state == null || !Host()) return;
             try
             {
-                int currencyDelta = Currency() - __state.Currency, hau = Haul() - __state.Haul;
-                if (currencyDelta == 0 && hau == 0) return;
+                int currencyDelta = Currency() - __state.Currency, haulDelta = Haul() - __state.Haul;
+                if (currencyDelta == 0 && haulDelta == 0) return;
                 // Each extraction must raise currency and haul by the same non-negative amount.
                 // Any other pair makes the ledger invalid, and an invalid ledger plans a zero
                 // penalty.
-                if (currencyDelta < 0 || hau < 0 || currencyDelta != hau) { P.ledgerValid = false; P.Log("Extraction ledger mismatch; departure penalty will be suspended: currency delta " + currencyDelta + " / haul delta " + hau); return; }
+                if (currencyDelta < 0 || haulDelta < 0 || currencyDelta != haulDelta) { P.ledgerValid = false; P.Log("Extraction ledger mismatch; departure penalty will be suspended: currency delta " + currencyDelta + " / haul delta " + haulDelta); return; }
                 P.creditedCurrencyK = ClampMoney((double)P.creditedCurrencyK + currencyDelta);
-                P.creditedHaulK = ClampMoney((double)P.creditedHaulK + hau);
+                P.creditedHaulK = ClampMoney((double)P.creditedHaulK + haulDelta);
                 // Earned money is the smaller of the two running totals.
                 P.earnedK = Math.Min(P.creditedCurrencyK, P.creditedHaulK);
                 string entry = "Extraction " + __state.Point + ": $" + (currencyDelta * 1000L) + " credited; level $" + (P.earnedK * 1000L);
@@ -251,16 +251,16 @@ namespace Torvora.Toolkit
         {
             if (!CaptureOpening()) { ledgerValid = false; throw new InvalidOperationException("Native run stats not ready"); }
             object[] truck = EligibleTruckOrbs();
-            int mission = R("escape", "*", "head mode");
-            int rate = Math.Max(0, mission == 1 ? R("escape", "*", "penalty percent") : 0), fixedPenalty = mission == 1 ? R("escape", "*", "fixed penalty") : -1;
+            int headMode = R("escape", "*", "head mode");
+            int rate = Math.Max(0, headMode == 1 ? R("escape", "*", "penalty percent") : 0), fixedPenalty = headMode == 1 ? R("escape", "*", "fixed penalty") : -1;
             // Any head mode other than 1 forces the cap to zero, so no penalty is charged. A
             // negative cap in mode 1 means 100 percent.
-            int maximum = R("escape", "*", "max penalty percent"); if (mission != 1) maximum = 0; else if (maximum < 0) maximum = 100;
+            int maximum = R("escape", "*", "max penalty percent"); if (headMode != 1) maximum = 0; else if (maximum < 0) maximum = 100;
             int growth = R("escape", "*", "penalty growth percent");
             // The growth setting scales both the rate and the fixed penalty by level number.
-            if (mission == 1 && growth >= 0) { rate = ClampMoney(Scale(rate, growth, 1, levelNumber)); if (fixedPenalty >= 0) fixedPenalty = ClampMoney(Scale(fixedPenalty, growth, 1, levelNumber)); }
+            if (headMode == 1 && growth >= 0) { rate = ClampMoney(Scale(rate, growth, 1, levelNumber)); if (fixedPenalty >= 0) fixedPenalty = ClampMoney(Scale(fixedPenalty, growth, 1, levelNumber)); }
             SettlementPlan plan = PlanSettlement(openingCurrencyK, openingHaulK, Currency(), Haul(), earnedK, BonusFor(truck), rate, heads.Length, ledgerValid, fixedPenalty, maximum);
-            plan.HeadMode = Math.Max(0, mission); plan.FixedPenalty = fixedPenalty >= 0; plan.Credits = extractionLedger.ToArray();
+            plan.HeadMode = Math.Max(0, headMode); plan.FixedPenalty = fixedPenalty >= 0; plan.Credits = extractionLedger.ToArray();
             plan.Orbs = truck.Select(x => ID(x) + ": $" + F(x, "dollarValueCurrent", 0).ToString("0")).ToArray();
             if (includeAudit) plan.HeadAudit = ObserveHeads();
             plan.Missing = heads.Select(x => ID(x) + ": " + (Get(Get(x, "playerAvatar"), "playerName") as string ?? "Unknown player")).ToArray();

@@ -26,17 +26,17 @@ public sealed partial class Plugin : BaseUnityPlugin
     bool AdjustEnemyPlan(object director, List<object> chosen, Dictionary<string, int> assigned, ref int count, int originalGroups)
     {
         bool changed = false;
-        int max = R("enemy", "*", "count percent"), growth = R("enemy", "*", "count growth percent");
+        int countPercent = R("enemy", "*", "count percent"), growth = R("enemy", "*", "count growth percent");
         bool weights = AnyField("enemy", "spawn weight"), mins = AnyField("enemy", "min assigned");
         // With nothing configured, the native plan is left exactly as generated.
-        if (max < 0 && growth < 0 && !weights && !mins)
+        if (countPercent < 0 && growth < 0 && !weights && !mins)
             return false;
 
         var options = tiers.SelectMany(t => Items(Get(director, t)));
         // Distinct stops a setup listed in several tiers from being weighted more than once.
         // Setups with no members can never be picked.
-        var singles = options.Distinct().Select(x => new { Setup = x, Names = Members(x).ToArray() }).Where(x => x.Names.Length > 0).ToArray();
-        if (singles.Length == 0)
+        var setups = options.Distinct().Select(x => new { Setup = x, Names = Members(x).ToArray() }).Where(x => x.Names.Length > 0).ToArray();
+        if (setups.Length == 0)
             return false;
 
         // Each native slot is redrawn from its own tier by weight. A slot with no allowed
@@ -51,7 +51,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             {
                 // A setup found in no tier may be replaced by any group from any tier.
                 string tier = tiers.FirstOrDefault(t => Items(Get(director, t)).Contains(old));
-                var candidates = (tier == null ? singles : singles.Where(x => Items(Get(director, tier)).Contains(x.Setup)).ToArray())
+                var candidates = (tier == null ? setups : setups.Where(x => Items(Get(director, tier)).Contains(x.Setup)).ToArray())
                     .Where(x => GroupAllowed(x.Names, used, total));
                 // A multi-member group uses the highest weight among its members. Members with no
                 // weight count as 100.
@@ -72,11 +72,11 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
 
         int limit = chosen.Count;
-        if (max >= 0 || growth >= 0)
+        if (countPercent >= 0 || growth >= 0)
         {
             // Worked example: 4 original groups, count percent 150, growth 10 and level 3 give 4 ×
             // 1.5 × (1 + 0.1 × 2) = 7.2 before ClampMoney. The result is capped at 500.
-            double target = originalGroups * (max < 0 ? 1 : max / 100.0);
+            double target = originalGroups * (countPercent < 0 ? 1 : countPercent / 100.0);
             if (growth >= 0) target *= 1 + growth / 100.0 * Math.Max(0, levelNumber - 1);
             limit = Math.Min(500, ClampMoney(target));
             // Trimming removes groups from the end. Assigned counts never go below zero, and count
@@ -97,7 +97,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             // A group qualifies when it fits the assigned caps as a whole and all its members are
             // allowed (GroupAllowed), and at least one of its members is already in the plan.
-            var eligible = singles.Where(x => GroupAllowed(x.Names, assigned, assigned.Values.Sum()) && x.Names.Any(n => R("enemy", n, "allow") == 0 || ReadCount(assigned, n) < ReadCount(assigned, n) + R("enemy", n, "max count", ReadCount(assigned, n)))).ToArray();
+            var eligible = setups.Where(x => GroupAllowed(x.Names, assigned, assigned.Values.Sum()) && x.Names.Any(n => R("enemy", n, "allow") == 0 || ReadCount(assigned, n) < ReadCount(assigned, n) + R("enemy", n, "max count", ReadCount(assigned, n)))).ToArray();
             // When min assigned is not configured, this is always empty, so the loop only tops up
             // to the limit.
             var needed = mins ? eligible.Where(x => x.Names.Any(n => ReadCount(assigned, n) < R("enemy", n, "min assigned", 0))).ToArray() : eligible.Take(0).ToArray();
@@ -111,7 +111,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
         // Unmet minimums are only logged. Caps and the available groups win over them.
         if (mins)
-            foreach (string n in singles.SelectMany(x => x.Names).Distinct())
+            foreach (string n in setups.SelectMany(x => x.Names).Distinct())
             {
                 int min = R("enemy", n, "min assigned");
                 if (min >= 0 && ReadCount(assigned, n) < min)

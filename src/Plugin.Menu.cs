@@ -45,12 +45,12 @@ namespace Torvora.Toolkit
             menuSkin.hideFlags = HideFlags.HideAndDontSave;
             Texture2D main = Solid(new Color32(17, 21, 26, 255)), card = Solid(new Color32(28, 35, 43, 255)), button = Solid(new Color32(43, 54, 65, 255)), hover = Solid(new Color32(60, 73, 85, 255));
             Texture2D selected = Solid(new Color32(111, 70, 25, 255)), input = Solid(new Color32(11, 15, 20, 255));
-            // button5 refers to the copied skin's own button style, so these edits restyle it in
+            // buttonStyle refers to the copied skin's own button style, so these edits restyle it in
             // place. navNormal, tinyButton and selectedButton copy it further down, so it must be
             // fully set up before them.
-            GUIStyle button5 = menuSkin.button; button5.fontSize = 16; button5.fontStyle = FontStyle.Normal; button5.fixedHeight = 0f; button5.padding = new RectOffset(12, 12, 8, 8); button5.margin = new RectOffset(3, 3, 3, 3); button5.border = new RectOffset(0, 0, 0, 0);
-            button5.wordWrap = false;
-            StyleStates(button5, button, hover, selected, selected, Ink, Accent);
+            GUIStyle buttonStyle = menuSkin.button; buttonStyle.fontSize = 16; buttonStyle.fontStyle = FontStyle.Normal; buttonStyle.fixedHeight = 0f; buttonStyle.padding = new RectOffset(12, 12, 8, 8); buttonStyle.margin = new RectOffset(3, 3, 3, 3); buttonStyle.border = new RectOffset(0, 0, 0, 0);
+            buttonStyle.wordWrap = false;
+            StyleStates(buttonStyle, button, hover, selected, selected, Ink, Accent);
             menuSkin.label = TextStyle(menuSkin.label, 16, Ink); menuSkin.label.padding = new RectOffset(3, 3, 4, 4);
             menuSkin.box = new GUIStyle(menuSkin.box) { fontSize = 16, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(12, 12, 8, 8), border = new RectOffset(0, 0, 0, 0) };
             StyleStates(menuSkin.box, card, card, card, card, Ink, Ink);
@@ -67,11 +67,11 @@ namespace Torvora.Toolkit
             // The box must be restyled before cardStyle and sectionStyle copy it.
             cardStyle = new GUIStyle(menuSkin.box) { padding = new RectOffset(12, 12, 9, 9), margin = new RectOffset(0, 4, 3, 3) };
             sectionStyle = TextStyle(menuSkin.box, 17, Accent, true);
-            navNormal = new GUIStyle(button5) { alignment = TextAnchor.MiddleLeft, fontSize = 17, wordWrap = true };
+            navNormal = new GUIStyle(buttonStyle) { alignment = TextAnchor.MiddleLeft, fontSize = 17, wordWrap = true };
             navActive = new GUIStyle(navNormal) { fontStyle = FontStyle.Bold };
             StyleStates(navActive, selected, selected, selected, selected, Accent, Accent);
-            tinyButton = new GUIStyle(button5) { fontSize = 14, padding = new RectOffset(7, 7, 6, 6) };
-            selectedButton = new GUIStyle(button5) { fontStyle = FontStyle.Bold }; StyleStates(selectedButton, selected, selected, selected, selected, Accent, Accent);
+            tinyButton = new GUIStyle(buttonStyle) { fontSize = 14, padding = new RectOffset(7, 7, 6, 6) };
+            selectedButton = new GUIStyle(buttonStyle) { fontStyle = FontStyle.Bold }; StyleStates(selectedButton, selected, selected, selected, selected, Accent, Accent);
         }
 
         static bool PointerInside(float x, float y)

@@ -33,12 +33,12 @@ namespace Torvora.Toolkit
                 foreach (Dictionary<string, int> d in new[] { permanent, run, level })
                     foreach (string k in d.Keys)
                     {
-                        string[] qp = k.Split('/');
+                        string[] parts = k.Split('/');
                         // Stored keys have either three or four slash-separated parts. With four,
                         // the first part is skipped so category and name are read from the same
                         // positions as in a three-part key.
-                        int off = qp.Length == 4 ? 1 : 0;
-                        if (qp.Length - off == 3 && qp[off] == cat) names.Add(qp[off + 1]);
+                        int offset = parts.Length == 4 ? 1 : 0;
+                        if (parts.Length - offset == 3 && parts[offset] == cat) names.Add(parts[offset + 1]);
                     }
                 foreach (string field in fields)
                     if (new[] { permanent, run, level }.Any(d => d.Any(k => k.Key.Contains(cat + "/") && k.Key.EndsWith("/" + field, StringComparison.Ordinal))))
@@ -47,12 +47,12 @@ namespace Torvora.Toolkit
                         // is sent only when it differs from the wildcard, which keeps the snapshot
                         // small. Clients check the exact name first and then fall back to the
                         // wildcard, so they rebuild the same result.
-                        int mutant = R(cat, "*", field);
-                        if (mutant >= 0) result[Key(cat, "*", field)] = mutant;
+                        int wildcard = R(cat, "*", field);
+                        if (wildcard >= 0) result[Key(cat, "*", field)] = wildcard;
                         foreach (string name in names.Where(x => x != "*"))
                         {
                             int value = R(cat, name, field);
-                            if (value != mutant) result[Key(cat, name, field)] = value;
+                            if (value != wildcard) result[Key(cat, name, field)] = value;
                         }
                     }
             }
@@ -140,18 +140,18 @@ namespace Torvora.Toolkit
                 if (magic != WireMagic || authorityRoom == null || migrated || PhotonNetwork.IsMasterClient || ev.Sender != authorityRoom.MasterClientId || ev.Sender != initialMaster) return;
                 WireRules wire = JsonConvert.DeserializeObject<WireRules>(body);
                 if (wire == null || wire.Rules == null || wire.Rules.Count > 2000 || wire.Level < 0) return;
-                Dictionary<string, int> checked_ = new Dictionary<string, int>();
+                Dictionary<string, int> accepted = new Dictionary<string, int>();
                 foreach (var pair in wire.Rules)
                 {
-                    string[] qp = pair.Key.Split('/');
+                    string[] parts = pair.Key.Split('/');
                     // Only three-part keys with values from -1 to 1000 pass. Fields outside the
                     // shared loot and enemy lists are dropped.
-                    if (qp.Length != 3 || qp[1].Length > 256 || pair.Value < -1 || pair.Value > 1000) continue;
-                    if (qp[0] == "loot" && SharedLootFields.Contains(qp[2]) || qp[0] == "enemy" && SharedEnemyFields.Contains(qp[2])) checked_[pair.Key] = pair.Value;
+                    if (parts.Length != 3 || parts[1].Length > 256 || pair.Value < -1 || pair.Value > 1000) continue;
+                    if (parts[0] == "loot" && SharedLootFields.Contains(parts[2]) || parts[0] == "enemy" && SharedEnemyFields.Contains(parts[2])) accepted[pair.Key] = pair.Value;
                 }
                 // The whole map is replaced, so a rule the host stops sending disappears on the
                 // client.
-                remoteRules = checked_;
+                remoteRules = accepted;
                 remoteLevel = wire.Level;
                 remoteMaster = ev.Sender;
                 remoteReceivedAt = Time.unscaledTime;
@@ -178,8 +178,8 @@ namespace Torvora.Toolkit
             if (authorityRoom == null || migrated || !InLevel() || remoteLevel != Math.Max(1, I(S("RunManager"), "levelsCompleted", 0) + 1) || remoteMaster != authorityRoom.MasterClientId || Time.unscaledTime - remoteReceivedAt > 8f) return -1;
             int exact;
             if (remoteRules.TryGetValue(Key(category, name, field), out exact)) return exact;
-            int mutant;
-            return remoteRules.TryGetValue(Key(category, "*", field), out mutant) ? mutant : -1;
+            int wildcard;
+            return remoteRules.TryGetValue(Key(category, "*", field), out wildcard) ? wildcard : -1;
         }
 
         void InstallMultiplayerAndEconomy()
@@ -372,11 +372,11 @@ namespace Torvora.Toolkit
                 return;
             }
             if (!Host() || auditNonce == "" || !auditActors.Contains(ev.Sender)) return;
-            NetObservation reply2 = JsonConvert.DeserializeObject<NetObservation>(body);
+            NetObservation observation = JsonConvert.DeserializeObject<NetObservation>(body);
             // A reply counts only for the running nonce, from the actor it names, within the size
             // caps.
-            if (reply2 == null || reply2.Nonce != auditNonce || reply2.Actor != ev.Sender || reply2.Orbs == null || reply2.Valuables == null || reply2.Enemies == null || reply2.Orbs.Count + reply2.Valuables.Count > 1200 || reply2.Enemies.Count > 1000) return;
-            auditResponses[ev.Sender] = reply2;
+            if (observation == null || observation.Nonce != auditNonce || observation.Actor != ev.Sender || observation.Orbs == null || observation.Valuables == null || observation.Enemies == null || observation.Orbs.Count + observation.Valuables.Count > 1200 || observation.Enemies.Count > 1000) return;
+            auditResponses[ev.Sender] = observation;
         }
 
         void AuditTick()

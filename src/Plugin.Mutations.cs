@@ -338,11 +338,11 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         var prefix = category + "/";
         if (qaOverrides != null && qaOverrides.Any(k => k.Value >= 0 && k.Key.StartsWith(prefix, StringComparison.Ordinal))) return true;
-        var scenePrefix = "L" + levelNumber + "/" + prefix;
+        var levelPrefix = "L" + levelNumber + "/" + prefix;
         foreach (var leaf in level) if (leaf.Value >= 0 && leaf.Key.StartsWith(prefix, StringComparison.Ordinal)) return true;
         foreach (var leaf in run) if (leaf.Value >= 0 && leaf.Key.StartsWith(prefix, StringComparison.Ordinal)) return true;
         // Permanent rules scoped to the current level also count.
-        foreach (var leaf in permanent) if (leaf.Value >= 0 && (leaf.Key.StartsWith(prefix, StringComparison.Ordinal) || leaf.Key.StartsWith(scenePrefix, StringComparison.Ordinal))) return true;
+        foreach (var leaf in permanent) if (leaf.Value >= 0 && (leaf.Key.StartsWith(prefix, StringComparison.Ordinal) || leaf.Key.StartsWith(levelPrefix, StringComparison.Ordinal))) return true;
         return false;
     }
     bool HasSpeedRule()
