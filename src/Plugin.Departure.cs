@@ -153,7 +153,7 @@ namespace Torvora.Toolkit
         {
             // Results are deduplicated and ordered by ID, so the cap in EligibleTruckOrbs always
             // keeps the same orbs.
-            return Find("EnemyValuable").Select(x => (Component)x).Where(x => Exists(x) && B(Get(x, "roomVolumeCheck"), "inTruck") && !B(x, "committedToExtraction") && B(x, "dollarValueSet") && F(x, "dollarValueCurrent", 0) > 0).GroupBy(ID).Select(g => g.First()).OrderBy(ID);
+            return Find("EnemyValuable").Where(x => Exists(x) && B(Get(x, "roomVolumeCheck"), "inTruck") && !B(x, "committedToExtraction") && B(x, "dollarValueSet") && F(x, "dollarValueCurrent", 0) > 0).GroupBy(ID).Select(g => g.First()).OrderBy(ID);
         }
 
         bool ConnectedAvatar(object avatar)

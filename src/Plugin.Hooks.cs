@@ -78,7 +78,7 @@ namespace Torvora.Toolkit {
             // The cursor state is saved so Close can restore it.
             if(Input.GetKeyDown(hotkey.Value)){if(open)Close();else{open=true;inputReleasePending=false;oldLock=Cursor.lockState;oldVisible=Cursor.visible;uiSnapshotAt=0;}}
             // Returning to the lobby after a level clears all run and level state.
-            try{if(wasRun&&((Check(ref lobbyCheck,"RunIsLobby")||Check(ref lobbyMenuCheck,"RunIsLobbyMenu"))&&wasRun)){run.Clear();pending.Clear();level.Clear();wasRun=false;ResetEconomy();ClearCounters();liveEconomy=lastEconomy=null;}if(InLevel())wasRun=true;}catch{}if(open){MaintainMenuCursor();if(Time.unscaledTime>=scanAt){scanAt=Time.unscaledTime+30;try{Discover();}catch(Exception e){Error("Discovery",e);}}RefreshMenuSnapshot();} }
+            try{if(wasRun&&(Check(ref lobbyCheck,"RunIsLobby")||Check(ref lobbyMenuCheck,"RunIsLobbyMenu"))){run.Clear();pending.Clear();level.Clear();wasRun=false;ResetEconomy();ClearCounters();liveEconomy=lastEconomy=null;}if(InLevel())wasRun=true;}catch{}if(open){MaintainMenuCursor();if(Time.unscaledTime>=scanAt){scanAt=Time.unscaledTime+30;try{Discover();}catch(Exception e){Error("Discovery",e);}}RefreshMenuSnapshot();} }
         private void MaintainMenuCursor()
         {
             // Runs in both Update and LateUpdate, so cursor changes made in between are

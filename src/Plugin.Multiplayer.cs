@@ -29,7 +29,7 @@ namespace Torvora.Toolkit
             {
                 // The wildcard "*" is always a candidate name, alongside names taken from the rule
                 // keys.
-                HashSet<string> names = (cat == "loot" ? lootNames : (IEnumerable<string>)enemyNames).Concat(new[] { "*" }).ToHashSet();
+                HashSet<string> names = (cat == "loot" ? lootNames : enemyNames).Concat(new[] { "*" }).ToHashSet();
                 foreach (Dictionary<string, int> d in new[] { permanent, run, level })
                     foreach (string k in d.Keys)
                     {

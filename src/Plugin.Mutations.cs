@@ -126,8 +126,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         // entry. Otherwise the first name recorded for a parent is kept and later raw names are
         // ignored.
         if (P.mutantBaseNames.TryGetValue(id, out var prior) && prior.Parent == parent) return prior.Name;
-        var value = raw; P.mutantBaseNames[id] = new BaseIdentity { Parent = parent, Name = value };
-        return value;
+        P.mutantBaseNames[id] = new BaseIdentity { Parent = parent, Name = raw };
+        return raw;
     }
     static object SelectionParent(object selection) => (selection as Component)?.GetComponentInParent(typeof(EnemyParent));
     string MutantName(int choice) => mutantCatalog.TryGetValue(choice, out var n) ? n : "";

@@ -33,7 +33,7 @@ public sealed partial class Plugin:BaseUnityPlugin {
  private static bool B(object o,string n)=>Get(o,n) is bool b&&b;
  private static int ID(object o)=>o is UnityEngine.Object u&&u!=null?u.GetInstanceID():0;
  private static string Clean(string n)=>(n??"").Replace("(Clone)","").Trim();
- private static string EnemyName(object o){object source=o; string n=Get(o,"enemyName") as string; if(n==null)n=(o as UnityEngine.Object)?.name; return StableEnemyName(source,Clean(n));}
+ private static string EnemyName(object o){string n=Get(o,"enemyName") as string; if(n==null)n=(o as UnityEngine.Object)?.name; return StableEnemyName(o,Clean(n));}
  private static string LootName(object o){if(o is Component c)return Clean(c.gameObject.name);if(o is GameObject g)return Clean(g.name);var prefab=Get(o,"Prefab") as UnityEngine.Object; string n=prefab?.name??Get(o,"PrefabName") as string??Get(o,"prefabName") as string??(o as UnityEngine.Object)?.name;return Clean(n);}
  private static IEnumerable<object> Items(object o){return o is IEnumerable e?e.Cast<object>().Where(Exists):Enumerable.Empty<object>();}
  private static object[] Find(string n){Type t=T(n);return t==null?new object[0]:FindObjectsOfType(t).Cast<object>().Where(Exists).ToArray();}
