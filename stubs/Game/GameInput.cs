@@ -21,17 +21,7 @@ public class InputManager : MonoBehaviour
         [InputKey.Push] = KeyCode.R, [InputKey.Pull] = KeyCode.F, [InputKey.Inventory1] = KeyCode.Alpha1, [InputKey.Map] = KeyCode.Tab,
         [InputKey.Menu] = KeyCode.Escape, [InputKey.Chat] = KeyCode.T, [InputKey.Confirm] = KeyCode.Return,
     };
-    private Vector3 lastMouse;
-    private Vector2 mouseDelta;
-
-    private void Awake() { instance = this; lastMouse = Input.mousePosition; }
-
-    private void Update()
-    {
-        Vector3 mouse = Input.mousePosition;
-        mouseDelta = new Vector2(mouse.x - lastMouse.x, mouse.y - lastMouse.y);
-        lastMouse = mouse;
-    }
+    private void Awake() { instance = this; }
 
     private static float Axis(KeyCode positive, KeyCode negative) => (Input.GetKey(positive) ? 1f : 0f) - (Input.GetKey(negative) ? 1f : 0f);
 
@@ -42,15 +32,15 @@ public class InputManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public bool IsUIClickFromKeyboardThisFrame() => Input.GetKeyDown(bindings[InputKey.Confirm]);
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetMovementX(bool raw) => Axis(KeyCode.D, KeyCode.A);
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetMovementY(bool raw) => Axis(KeyCode.W, KeyCode.S);
-    /// <summary>The stand-in's Input has no scroll wheel, so the wheel never moves.</summary>
+    /// <summary>The stand-in's Input has no scroll wheel and no pointing device, so the wheel and the mouse never move.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetScrollY(bool raw) => 0f;
-    [MethodImpl(MethodImplOptions.NoInlining)] public float GetMouseX() => mouseDelta.x;
-    [MethodImpl(MethodImplOptions.NoInlining)] public float GetMouseY() => mouseDelta.y;
+    [MethodImpl(MethodImplOptions.NoInlining)] public float GetMouseX() => 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public float GetMouseY() => 0f;
     [MethodImpl(MethodImplOptions.NoInlining)] public float KeyPullAndPush() => Axis(bindings[InputKey.Push], bindings[InputKey.Pull]);
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetUINavigateMovementX() => Axis(KeyCode.RightArrow, KeyCode.LeftArrow);
     [MethodImpl(MethodImplOptions.NoInlining)] public Vector2 GetMovement() => new Vector2(Axis(KeyCode.D, KeyCode.A), Axis(KeyCode.W, KeyCode.S));
     [MethodImpl(MethodImplOptions.NoInlining)] public Vector2 GetUINavigate() => new Vector2(Axis(KeyCode.RightArrow, KeyCode.LeftArrow), Axis(KeyCode.UpArrow, KeyCode.DownArrow));
-    [MethodImpl(MethodImplOptions.NoInlining)] public Vector2 GetMenuMouseDelta() => mouseDelta;
+    [MethodImpl(MethodImplOptions.NoInlining)] public Vector2 GetMenuMouseDelta() => Vector2.zero;
 }
 
 /// <summary>The local player's controls: asks InputManager each frame and says what the game does.</summary>

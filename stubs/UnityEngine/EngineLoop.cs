@@ -118,6 +118,7 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         private static readonly bool[] mouse = new bool[3];
         private static readonly bool[] mouseDown = new bool[3];
+        /// <summary>There is no pointing device: the pointer stays at the screen's bottom-left corner.</summary>
         public static Vector3 mousePosition { get; }
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => held.Contains(key);
